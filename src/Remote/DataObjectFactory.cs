@@ -1,0 +1,6 @@
+namespace Telbezo.Palplus.Scheduler.Remote
+{
+    internal class DataObjectFactory
+    {
+    }
+}
