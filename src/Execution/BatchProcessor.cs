@@ -200,7 +200,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
 
                 ClearCache();
 
-                currentBatch.Discard();
+                currentBatch?.Discard();
                 currentBatch = batch;
 
                 // Stages are chained with the non-short-circuit &=, so every stage runs even after
@@ -606,8 +606,9 @@ namespace Telbezo.Palplus.Scheduler.Execution
         {
             var result = new List<ISampleProcessor>
                              {
-                                 new PrepareSample(batch.ClientId, schedulerController, MachineAccess,
-                                                   schedulerConfiguration, schedulerSettings, batchQueue),
+                                 new PrepareOneSample(batch.ClientId, schedulerController, MachineAccess,
+                                                      schedulerConfiguration, schedulerSettings,
+                                                      new SignalEventCollector(MachineAccessHelper.SchedulerClientId, MachineAccess)),
                                  new CheckSample(this),
                                  new ResolveSampleScript(MachineAccess)
                              };

@@ -11,6 +11,8 @@ using Telbezo.Palplus.SampleLibrary;
 using Telbezo.Palplus.PalPlusObjects.Activities;
 using NLog;
 
+using ILogger = Telbezo.Palplus.SampleLibrary.ILogger;
+
 namespace Telbezo.Palplus.Scheduler.Implementation
 {
     /// <summary>

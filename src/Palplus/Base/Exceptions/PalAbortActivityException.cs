@@ -1,0 +1,22 @@
+using System;
+
+namespace Telbezo.Palplus.Base.Exceptions
+{
+    /// <summary>
+    /// An activity was aborted because of an error.
+    /// </summary>
+    public class PalAbortActivityException : PalException
+    {
+        /// <summary>Creates the exception with a message.</summary>
+        public PalAbortActivityException(string message)
+            : base(message)
+        {
+        }
+
+        /// <summary>Creates the exception with a message and the exception that caused it.</summary>
+        public PalAbortActivityException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+    }
+}

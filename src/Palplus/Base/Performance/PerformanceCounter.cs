@@ -1,0 +1,81 @@
+using System;
+
+namespace Telbezo.Palplus.Base.Performance
+{
+    /// <summary>
+    /// Categories of performance counters.
+    /// </summary>
+    public enum PerformanceCounterCategory
+    {
+        /// <summary>Counters of the scheduler.</summary>
+        Scheduler
+    }
+
+    /// <summary>
+    /// A named performance counter.
+    /// </summary>
+    public class PerformanceCounter
+    {
+        /// <summary>
+        /// Creates a counter.
+        /// </summary>
+        public PerformanceCounter(string name, PerformanceCounterCategory category, string description)
+        {
+            if (string.IsNullOrEmpty(name))
+            {
+                throw new ArgumentNullException("name");
+            }
+
+            this.Name = name;
+            this.Category = category;
+            this.Description = description;
+        }
+
+        /// <summary>Name of the counter.</summary>
+        public string Name { get; private set; }
+
+        /// <summary>Category of the counter.</summary>
+        public PerformanceCounterCategory Category { get; private set; }
+
+        /// <summary>Description of the counter.</summary>
+        public string Description { get; private set; }
+
+        /// <summary>
+        /// A reading of this counter with the value, taken now.
+        /// </summary>
+        public PerformanceReading CreateReading(int value)
+        {
+            return new PerformanceReading(this, value, DateTime.Now);
+        }
+    }
+
+    /// <summary>
+    /// One value of a performance counter.
+    /// </summary>
+    public class PerformanceReading
+    {
+        /// <summary>
+        /// Creates a reading.
+        /// </summary>
+        public PerformanceReading(PerformanceCounter counter, int value, DateTime timeStamp)
+        {
+            if (counter == null)
+            {
+                throw new ArgumentNullException("counter");
+            }
+
+            this.Counter = counter;
+            this.Value = value;
+            this.TimeStamp = timeStamp;
+        }
+
+        /// <summary>The counter read.</summary>
+        public PerformanceCounter Counter { get; private set; }
+
+        /// <summary>The value read.</summary>
+        public int Value { get; private set; }
+
+        /// <summary>When the value was read.</summary>
+        public DateTime TimeStamp { get; private set; }
+    }
+}

@@ -1,0 +1,4 @@
+// Declares the namespace that PrepareOneSample imports; it holds no types.
+namespace Telbezo.Palplus.SampleLibrary.Resources.FileSystem
+{
+}
