@@ -747,7 +747,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
                                                   sample.Script.MethodHash,
                                                   stopwatch.ElapsedMilliseconds));
 
-                        if (sample.Context.Environment.Job.DoTimingRun && batch.ExecutionMode != ExecutionMode.CalculateSchedule)
+                        if (sample.Context.Environment.Job != null && sample.Context.Environment.Job.DoTimingRun && batch.ExecutionMode != ExecutionMode.CalculateSchedule)
                         {
                             DoTimingRun(sample);
 

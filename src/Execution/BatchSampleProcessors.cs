@@ -143,6 +143,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
                 var actionBlock = ActionBlock.Create(scriptBlock.Type);
                 actionBlock.Id = ids.NewId();
                 actionBlock.ScriptBlockIndex = scriptBlock.Index;
+                actionBlock.AssociatedJob = job;
                 actionBlock.AssignedResource = FindResource(scriptBlock, sample.Context.ClientRoleName);
                 actionBlock.State = ActionBlockState.NotYetStarted;
                 if (usable)
