@@ -2,13 +2,14 @@ using System;
 using System.Globalization;
 
 using Telbezo.Palplus.SampleLibrary;
+using Telbezo.Palplus.Scheduler.Implementation;
 
 namespace Telbezo.Palplus.Scheduler.DtoImplementation
 {
     /// <summary>
     /// A copy of scheduler settings.
     /// </summary>
-    public class SchedulerSettingsData : ISchedulerSettings
+    public class SchedulerSettingsData : PersistentSchedulerSettings
     {
         /// <summary>
         /// Copies the settings.
@@ -32,39 +33,6 @@ namespace Telbezo.Palplus.Scheduler.DtoImplementation
             this.EnableDebugInExecutionLog = settings.EnableDebugInExecutionLog;
             this.DisableTerminalStopDuringRun = settings.DisableTerminalStopDuringRun;
         }
-
-        /// <inheritdoc/>
-        public int BufferTime { get; set; }
-
-        /// <inheritdoc/>
-        public SchedulerAccessMode AccessMode { get; set; }
-
-        /// <inheritdoc/>
-        public bool ResetRobotWhenGoingIdle { get; set; }
-
-        /// <inheritdoc/>
-        public bool TemporarySuppressResetRobot { get; set; }
-
-        /// <inheritdoc/>
-        public bool AutomaticResetOnAbort { get; set; }
-
-        /// <inheritdoc/>
-        public bool AutomaticResetOnError { get; set; }
-
-        /// <inheritdoc/>
-        public ErrorReaction ErrorReactionMode { get; set; }
-
-        /// <inheritdoc/>
-        public string ScriptSyntaxVersion { get; set; }
-
-        /// <inheritdoc/>
-        public long MaximumScriptSize { get; set; }
-
-        /// <inheritdoc/>
-        public bool EnableDebugInExecutionLog { get; set; }
-
-        /// <inheritdoc/>
-        public bool DisableTerminalStopDuringRun { get; set; }
 
         /// <summary>
         /// The settings as name=value pairs.

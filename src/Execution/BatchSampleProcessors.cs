@@ -160,7 +160,8 @@ namespace Telbezo.Palplus.Scheduler.Execution
                 job.ActionBlocks.Add(actionBlock);
             }
 
-            if (!usable)
+            var batch = sample.Batch as Batch;
+            if (!usable && (batch == null || batch.ExecutionMode != ExecutionMode.CalculateSchedule))
             {
                 TimingInformationStore.Instance.WriteTimingInformation(script.MethodName, script.MethodHash, CreateEntity(job));
             }

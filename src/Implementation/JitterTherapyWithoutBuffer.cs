@@ -36,8 +36,8 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         /// <inheritdoc />
         public void HandleJitter(ActionBlock jitteringActionBlock, TimeSpan elapsedTime)
         {
-            // A block reported as Finished takes the postpone path. Every other state may prepone.
-            if (jitteringActionBlock.State == ActionBlockState.Finished)
+            // A block reported as Running takes the postpone path. Every other state may prepone.
+            if (jitteringActionBlock.State == ActionBlockState.Running)
             {
                 PostponeSchedule(jitteringActionBlock, elapsedTime, INCREMENT);
             }

@@ -983,6 +983,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
             this.lockAndRoleManager.HasLockAndThrowExceptionIfNot(clientId);
             // Unlike the abort paths, parked samples stay queued if this call throws.
             this.batchProcessor.StopByClientId(clientId);
+            this.localSampleList.StopSpecificSamples(clientId);
 
             // remove queued samples from same client from list:
             this.queuedOverlappingSamples.RemoveAll(sample => sample.Context.ClientId == clientId);
@@ -1047,6 +1048,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         {
             // Covers the single-sample path run by the executor, which the batch processor calls
             // do not touch.
+            this.localSampleList.ToList().ForEach(sample => sample.Abort());
             ISample runningSample = this.sampleListExecutor.CurrentSample;
             if (runningSample != null)
             {
@@ -1056,6 +1058,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
 
         private void AbortSingleSampleByRoleName(string roleName)
         {
+            this.localSampleList.Where(sample => sample.Context.ClientRoleName == roleName).ToList().ForEach(sample => sample.Abort());
             ISample runningSample = this.sampleListExecutor.CurrentSample;
             if (runningSample != null && runningSample.Context.ClientRoleName == roleName)
             {
@@ -1065,6 +1068,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
 
         private void AbortSingleSampleByClientId(string clientId)
         {
+            this.localSampleList.FindAll(clientId).ToList().ForEach(sample => sample.Abort());
             ISample runningSample = this.sampleListExecutor.CurrentSample;
             if (runningSample != null && runningSample.Context.ClientId == clientId)
             {

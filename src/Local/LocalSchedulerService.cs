@@ -495,6 +495,7 @@ namespace Telbezo.Palplus.Scheduler.Local
 
         public SequenceStatus GetSequenceStatus(string clientId)
         {
+            CheckPreconditions();
             LogMethodCall("GetSequenceStatus", string.Format(CultureInfo.InvariantCulture, "clientId={0}", clientId));
 
             try
@@ -631,6 +632,10 @@ namespace Telbezo.Palplus.Scheduler.Local
             {
                 return schedulerController.GetExecutionLogAsDto(clientId, sampleId);
             }
+            catch (PalInvalidResourceException)
+            {
+                throw;
+            }
             catch (PalException exception)
             {
                 throw HandleInternalError(exception, "GetExecutionLogAsDto");
@@ -662,7 +667,7 @@ namespace Telbezo.Palplus.Scheduler.Local
             {
                 throw new PalInvalidResourceException(ioException.Message, ioException);
             }
-            catch (PalResourceNotAvailableException)
+            catch (PalInvalidResourceException)
             {
                 throw;
             }
@@ -1164,6 +1169,7 @@ namespace Telbezo.Palplus.Scheduler.Local
                         return false;
                     }
                 }
+                sampleToValidate.Context.Environment.MachineAccess = schedulerController.MachineAccess;
                 return sampleToValidate.Script.Validate(sampleToValidate.Context);
             }
             catch (PalException exception)

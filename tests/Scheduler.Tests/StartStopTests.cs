@@ -1,6 +1,9 @@
 using System;
+using System.Linq;
 using Telbezo.Palplus.Base;
 using Telbezo.Palplus.Base.Exceptions;
+using Telbezo.Palplus.Base.Performance;
+using Telbezo.Palplus.SampleLibrary;
 using Xunit;
 
 namespace Telbezo.Palplus.Scheduler.Tests
@@ -21,6 +24,29 @@ namespace Telbezo.Palplus.Scheduler.Tests
                 Assert.Equal(ServiceState.Stopped, scheduler.Host.Scheduler.State);
                 var refused = Assert.ThrowsAny<PalException>(() => scheduler.Administration.GetTotalNumberOfQueuedSamples());
                 Assert.Contains("Scheduler Service not started", refused.Message);
+            }
+        }
+
+        [Fact]
+        public void PerformanceProviderReportsTheQueuedSamples()
+        {
+            using (var scheduler = new TestScheduler())
+            {
+                scheduler.Testing.DisableExecutor();
+                var samples = scheduler.CreateSamples(TestScheduler.Method, "P1", "P2", "P3");
+                scheduler.Execution.ExecuteSamples(scheduler.ClientId, samples, false);
+                TestScheduler.WaitUntil(() => scheduler.Administration.GetTotalNumberOfQueuedSamples() == 3, 10);
+
+                // This scheduler's provider was registered last, so its reading comes last.
+                var queued = PerformanceDataCollector.Instance.CollectPerformanceData(PerformanceCounterCategory.Scheduler).Readings.Last();
+                Assert.Equal("SampleCount", queued.Counter.Name);
+                Assert.Equal(3, queued.Value);
+
+                scheduler.Testing.EnableExecutor();
+                scheduler.WaitForState("P3", SampleState.Finished);
+                TestScheduler.WaitUntil(() => scheduler.Administration.GetTotalNumberOfQueuedSamples() == 0, 10);
+                var empty = PerformanceDataCollector.Instance.CollectPerformanceData(PerformanceCounterCategory.Scheduler).Readings.Last();
+                Assert.Equal(0, empty.Value);
             }
         }
     }

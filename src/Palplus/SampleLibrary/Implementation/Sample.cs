@@ -160,7 +160,7 @@ namespace Telbezo.Palplus.SampleLibrary.Implementation
         }
 
         /// <summary>
-        /// Sets the abort flag; the sample stops at its next step.
+        /// Sets the abort flag; the sample stops at its next step. A sample that has not started ends Aborted at once.
         /// </summary>
         public void RequestAbort()
         {
@@ -169,6 +169,14 @@ namespace Telbezo.Palplus.SampleLibrary.Implementation
                 return;
             }
             this.context.Environment.AbortRequest = AbortRequest.Requested;
+            lock (this.syncObject)
+            {
+                if (this.executing)
+                {
+                    return;
+                }
+            }
+            this.ChangeStatus(new SampleAborted(this));
         }
 
         /// <summary>
@@ -180,10 +188,15 @@ namespace Telbezo.Palplus.SampleLibrary.Implementation
             SampleState current;
             bool running;
             bool inActivity;
+            var environment = this.context.Environment;
             lock (this.syncObject)
             {
                 current = this.state;
                 running = this.executing;
+                if (!current.IsFinal())
+                {
+                    environment.AbortRequest = AbortRequest.Requested;
+                }
                 inActivity = this.activityRunning;
             }
 
@@ -192,8 +205,6 @@ namespace Telbezo.Palplus.SampleLibrary.Implementation
                 return;
             }
 
-            var environment = this.context.Environment;
-            environment.AbortRequest = AbortRequest.Requested;
             if (!running)
             {
                 this.ChangeStatus(new SampleAborted(this));
@@ -441,6 +452,7 @@ namespace Telbezo.Palplus.SampleLibrary.Implementation
             }
             try
             {
+                ThrowIfAbortRequested(environment);
                 if (environment.ActivityScheduler != null)
                 {
                     environment.ActivityScheduler.Execute(environment, data);

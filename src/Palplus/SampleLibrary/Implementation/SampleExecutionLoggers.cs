@@ -199,10 +199,12 @@ namespace Telbezo.Palplus.SampleLibrary.Implementation
                 {
                     Directory.CreateDirectory(this.directory);
                     var settings = new XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false) };
-                    using (var writer = XmlWriter.Create(this.FilePathName, settings))
+                    var temporaryFile = this.FilePathName + ".tmp";
+                    using (var writer = XmlWriter.Create(temporaryFile, settings))
                     {
                         data.WriteToXml(writer);
                     }
+                    File.Move(temporaryFile, this.FilePathName, true);
                     this.RemoveOldFiles();
                 }
             }

@@ -4,6 +4,7 @@ namespace Telbezo.Palplus.SampleLibrary.ScriptInterpreter
     using System.Collections.Generic;
     using System.Linq;
 
+    using Telbezo.Palplus.Base.Exceptions;
     using Telbezo.Palplus.Base.ParameterFramework;
     using Telbezo.Palplus.SampleLibrary.Visitors;
 
@@ -34,12 +35,21 @@ namespace Telbezo.Palplus.SampleLibrary.ScriptInterpreter
     public class Procedure : IProcedure
     {
         /// <summary>
-        /// Creates a procedure from its entry point and text.
+        /// Creates a procedure from its entry point and text; the environment gets the entry procedure's parameters.
         /// </summary>
         public Procedure(string entryPoint, string text)
         {
             this.ProcedureScript = new ProcedureScript(entryPoint, text);
             this.Context = new ScriptContext();
+            try
+            {
+                var entry = ScriptLanguage.Find(ScriptLanguage.ReadProcedures(text, entryPoint), entryPoint, 0);
+                this.Context.Environment.ModuleEntryProcedure.AddRange(entry.Parameters.Select(p => new ParameterDescription(p)));
+            }
+            catch (PalException)
+            {
+                // Parse and Validate report the error later.
+            }
         }
 
         /// <summary>Entry point name.</summary>
