@@ -16,7 +16,7 @@ namespace Telbezo.Palplus.Scheduler.DtoImplementation
         {
             JobId = jobId;
             StartTime = jobStartTime;
-            ActionBlockList = actionBlocks ?? new List<IActionBlockTimingInformation>();
+            ActionBlocks = actionBlocks ?? new List<IActionBlockTimingInformation>();
         }
 
         /// <summary>Id of the job: the sample id.</summary>
@@ -25,13 +25,7 @@ namespace Telbezo.Palplus.Scheduler.DtoImplementation
         /// <summary>Start of the sample, seconds from the schedule start.</summary>
         public int StartTime { get; private set; }
 
-        /// <summary>The blocks as a list.</summary>
-        public IList<IActionBlockTimingInformation> ActionBlockList { get; private set; }
-
         /// <summary>The blocks; start times are offsets from StartTime.</summary>
-        public IEnumerable<IActionBlockTimingInformation> ActionBlocks
-        {
-            get { return ActionBlockList; }
-        }
+        public IEnumerable<IActionBlockTimingInformation> ActionBlocks { get; private set; }
     }
 }

@@ -350,6 +350,10 @@ namespace Telbezo.Palplus.Scheduler.Execution
             {
                 currentBatch.Executor.StopByClientId(clientId);
             }
+            if (currentBatch != null && currentBatch.ClientId == clientId)
+            {
+                RequestAbortSamples(currentBatch.SamplesWaitingForTimingRun);
+            }
             var batchesWithoutClient = new List<Batch>();
             batchesWithoutClient.AddRange(batchQueue.FindAll(batch => batch.ClientId == clientId));
             AbortBatches(batchesWithoutClient);

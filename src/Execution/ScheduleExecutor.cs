@@ -118,16 +118,13 @@ namespace Telbezo.Palplus.Scheduler.Execution
     {
       Batch batch = currentBatch;
 
-      // Only jobs after the last running job are stopped. If nothing is running, nothing is
-      // stopped.
+      // Only jobs after the last running job are stopped. If nothing is running, all queued
+      // jobs of the client are stopped.
       Job currentRunningJob = batch.Jobs.LastOrDefault(job => job.AssociatedSample.State == SampleState.Running);
 
-      if (currentRunningJob != null)
-      {
-        int currentIndex = batch.Jobs.IndexOf(currentRunningJob);
+      int currentIndex = batch.Jobs.IndexOf(currentRunningJob);
         
-        StopSamples(clientId, currentIndex + 1);
-      }
+      StopSamples(clientId, currentIndex + 1);
     }
 
     public bool IsPaused

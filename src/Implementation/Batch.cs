@@ -133,6 +133,17 @@ namespace Telbezo.Palplus.Scheduler.Implementation
             }
         }
 
+        /// <summary>During a timing run, the samples not ended that wait for it; otherwise none.</summary>
+        public IEnumerable<ISample> SamplesWaitingForTimingRun
+        {
+            get
+            {
+                var job = timingRunJob;
+                return TimingRun ? Samples.ToArray().Where(sample => sample != job.AssociatedSample && !sample.State.IsFinal()).ToList()
+                                 : new List<ISample>();
+            }
+        }
+
         /// <summary>True when the timed job was aborted or its sample did not finish.</summary>
         public bool TimingRunFailed
         {

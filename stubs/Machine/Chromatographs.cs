@@ -101,7 +101,7 @@ namespace Telbezo.Palplus.Machine
             {
                 throw new PalActivityRuntimeError(
                     string.Format(CultureInfo.InvariantCulture, "No chromatograph '{0}'.", target),
-                    (PalError)MachineExecutionService.DeviceErrorCode, null, "Target");
+                    MachineExecutionService.DeviceError, null, "Target");
             }
 
             return chromatograph;

@@ -16,27 +16,13 @@ namespace Telbezo.Palplus.Machine
     {
         private readonly object syncObject = new object();
         private readonly Dictionary<RobotResources, Guid> owners = new Dictionary<RobotResources, Guid>();
-        private Guid activityExecutionModeClient;
 
         /// <summary>The client that holds the flag, or Guid.Empty.</summary>
         public Guid GetOwner(RobotResources resource)
         {
             lock (this.syncObject)
             {
-                Guid owner;
-                return this.owners.TryGetValue(resource, out owner) ? owner : Guid.Empty;
-            }
-        }
-
-        /// <summary>The client that entered the activity execution mode last, or Guid.Empty.</summary>
-        public Guid ActivityExecutionModeClient
-        {
-            get
-            {
-                lock (this.syncObject)
-                {
-                    return this.activityExecutionModeClient;
-                }
+                return this.GetOwnerLocked(resource);
             }
         }
 
@@ -78,11 +64,6 @@ namespace Telbezo.Palplus.Machine
                 {
                     this.owners.Remove(flag);
                 }
-
-                if (this.GetOwnerLocked(RobotResources.Robot) != clientId && this.activityExecutionModeClient == clientId)
-                {
-                    this.activityExecutionModeClient = Guid.Empty;
-                }
             }
         }
 
@@ -96,8 +77,6 @@ namespace Telbezo.Palplus.Machine
                     throw new PalInvalidOperationException(string.Format(CultureInfo.InvariantCulture,
                         "Client '{0}' does not hold the robot lock.", clientId));
                 }
-
-                this.activityExecutionModeClient = clientId;
             }
         }
 

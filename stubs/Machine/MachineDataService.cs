@@ -27,7 +27,7 @@ namespace Telbezo.Palplus.Machine
         public event EventHandler<MachineObjectEventArgs> MachineObjectChanged;
 
         /// <summary>Adds an object description with its capabilities (capabilities join the catalogue).</summary>
-        public MachineObjectDescription AddObjectDescription(string name, params string[] capabilities)
+        public void AddObjectDescription(string name, params string[] capabilities)
         {
             if (name == null)
             {
@@ -36,19 +36,16 @@ namespace Telbezo.Palplus.Machine
 
             lock (this.syncObject)
             {
-                var description = new MachineObjectDescription(name, capabilities);
-                this.objectDescriptions.Add(name, description);
+                this.objectDescriptions.Add(name, new MachineObjectDescription(name, capabilities));
                 foreach (var capability in capabilities.Where(c => !this.capabilityDescriptions.ContainsKey(c)))
                 {
                     this.capabilityDescriptions.Add(capability, new CapabilityDescription(capability));
                 }
-
-                return description;
             }
         }
 
         /// <summary>Adds an activity description to the catalogue.</summary>
-        public ActivityDescription AddActivityDescription(string name)
+        public void AddActivityDescription(string name)
         {
             if (name == null)
             {
@@ -57,9 +54,7 @@ namespace Telbezo.Palplus.Machine
 
             lock (this.syncObject)
             {
-                var description = new ActivityDescription(name);
-                this.activityDescriptions.Add(name, description);
-                return description;
+                this.activityDescriptions.Add(name, new ActivityDescription(name));
             }
         }
 
@@ -245,7 +240,7 @@ namespace Telbezo.Palplus.Machine
             return new SystemInformation(this.TopLevelObjects, activityCount);
         }
 
-        /// <summary>The object named by the reference (by id, name, capability or description), or null.</summary>
+        /// <summary>The object named by the reference (by id, capability or description), or null.</summary>
         public MachineObject Find(MachineObjectReference reference)
         {
             if (reference == null)
@@ -297,11 +292,6 @@ namespace Telbezo.Palplus.Machine
             if (reference.ObjectId != Guid.Empty)
             {
                 return machineObject.ObjectId == reference.ObjectId;
-            }
-
-            if (!string.IsNullOrEmpty(reference.ObjectName))
-            {
-                return machineObject.Name == reference.ObjectName;
             }
 
             if (!string.IsNullOrEmpty(reference.CapabilityName))

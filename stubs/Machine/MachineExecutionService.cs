@@ -13,15 +13,13 @@ namespace Telbezo.Palplus.Machine
     /// <summary>
     /// Runs activities in sessions, aborts them per client and keeps the log of executed activities.
     /// </summary>
-    public sealed class MachineExecutionService : IMachineExecutionService, IMachineExecutionServiceInternal
+    public sealed class MachineExecutionService : IMachineExecutionServiceInternal
     {
         /// <summary>Duration of an activity without a Duration parameter, in seconds.</summary>
         public const double DefaultDuration = 0.2;
 
         /// <summary>Error code (ErrorCodeId) of the stand-in's device failures.</summary>
-        public const int DeviceErrorCode = 9000;
-
-        private const PalError DeviceError = (PalError)DeviceErrorCode;
+        internal const PalError DeviceError = (PalError)9000;
 
         private readonly object syncObject = new object();
         private readonly List<ActivityRun> runningActivities = new List<ActivityRun>();
@@ -50,7 +48,7 @@ namespace Telbezo.Palplus.Machine
         /// <summary>Opens a session in which the client runs activities.</summary>
         public IActivitySession BeginActivitySession(Guid clientId, RobotResources resource, string scopeName)
         {
-            return new ActivitySession(this, clientId, resource, scopeName);
+            return new ActivitySession(this, clientId, scopeName);
         }
 
         /// <summary>User abort of the client's running activities.</summary>
@@ -75,7 +73,7 @@ namespace Telbezo.Palplus.Machine
             {
                 if (this.dataService.HasActivity(activity.ActivityName))
                 {
-                    this.executedActivities.Add(new ExecutedActivity(session.ClientId, session.ScopeName, activity.ActivityName, parameters));
+                    this.executedActivities.Add(new ExecutedActivity(session.ScopeName, activity.ActivityName, parameters));
                 }
 
                 this.runningActivities.Add(run);
@@ -90,7 +88,7 @@ namespace Telbezo.Palplus.Machine
 
         private void Run(ActivityRun run)
         {
-            run.Session.AddEvent(run.ActivityName, "Started");
+            run.Session.AddEvent(run.ActivityName);
             try
             {
                 if (!this.dataService.HasActivity(run.ActivityName))
@@ -100,17 +98,17 @@ namespace Telbezo.Palplus.Machine
 
                 run.Wait(TimeSpan.FromSeconds(ReadDuration(run)));
                 this.Perform(run);
-                run.Session.AddEvent(run.ActivityName, "Finished");
+                run.Session.AddEvent(run.ActivityName);
                 run.Complete(new ActivityResult(run.ActivityName), null);
             }
             catch (PalException exception)
             {
-                run.Session.AddEvent(run.ActivityName, exception is PalAbortActivityException ? "Aborted" : "Failed");
+                run.Session.AddEvent(run.ActivityName);
                 run.Complete(null, exception);
             }
             catch (Exception exception)
             {
-                run.Session.AddEvent(run.ActivityName, "Failed");
+                run.Session.AddEvent(run.ActivityName);
                 run.Complete(null, new PalActivityRuntimeError(
                     string.Format(CultureInfo.InvariantCulture, "Activity '{0}' failed on the device: {1}", run.ActivityName, exception.Message),
                     DeviceError, exception, run.ActivityName));
@@ -196,16 +194,12 @@ namespace Telbezo.Palplus.Machine
     /// </summary>
     public sealed class ExecutedActivity
     {
-        internal ExecutedActivity(Guid clientId, string scopeName, string name, IDictionary<string, string> parameters)
+        internal ExecutedActivity(string scopeName, string name, IDictionary<string, string> parameters)
         {
-            this.ClientId = clientId;
             this.ScopeName = scopeName;
             this.Name = name;
             this.Parameters = parameters;
         }
-
-        /// <summary>The client that ran the activity.</summary>
-        public Guid ClientId { get; private set; }
 
         /// <summary>The scope name of the session.</summary>
         public string ScopeName { get; private set; }
@@ -233,17 +227,14 @@ namespace Telbezo.Palplus.Machine
         private readonly object syncObject = new object();
         private bool disposed;
 
-        internal ActivitySession(MachineExecutionService executionService, Guid clientId, RobotResources resource, string scopeName)
+        internal ActivitySession(MachineExecutionService executionService, Guid clientId, string scopeName)
         {
             this.executionService = executionService;
             this.ClientId = clientId;
-            this.Resource = resource;
             this.ScopeName = scopeName;
         }
 
         internal Guid ClientId { get; private set; }
-
-        internal RobotResources Resource { get; private set; }
 
         internal string ScopeName { get; private set; }
 
@@ -286,11 +277,11 @@ namespace Telbezo.Palplus.Machine
             this.disposed = true;
         }
 
-        internal void AddEvent(string activityName, string eventName)
+        internal void AddEvent(string activityName)
         {
             lock (this.syncObject)
             {
-                this.events.Add(new ActivityEventData(activityName, eventName, DateTime.Now));
+                this.events.Add(new ActivityEventData(activityName, DateTime.Now));
             }
         }
     }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 using Telbezo.Palplus.Base.Exceptions;
 using Telbezo.Palplus.Base.Session;
@@ -22,22 +21,10 @@ namespace Telbezo.Palplus.Machine
         /// <summary>Raised when a client session is initialized, times out or is closed.</summary>
         public event EventHandler<ClientSessionEventArgs> ClientStateChanged;
 
-        /// <summary>The open client sessions.</summary>
-        public IList<IClient> Clients
-        {
-            get
-            {
-                lock (this.syncObject)
-                {
-                    return this.clients.Values.Cast<IClient>().ToList();
-                }
-            }
-        }
-
         /// <summary>Opens (or re-opens) a client session and raises Initialized.</summary>
         public IClient OpenClientSession(Guid clientId, ClientLocation location, string role, string description)
         {
-            var client = new Client(clientId, location, role, description);
+            var client = new Client(clientId, role, description);
             lock (this.syncObject)
             {
                 this.clients[clientId] = client;
@@ -71,7 +58,7 @@ namespace Telbezo.Palplus.Machine
             this.Raise(client, ClientSessionState.Closed);
         }
 
-        /// <summary>Decrypts data made by EncryptData.</summary>
+        /// <summary>Decrypts data encrypted with the stand-in's key.</summary>
         public byte[] DecryptData(EncryptedData data)
         {
             if (data == null)
@@ -80,17 +67,6 @@ namespace Telbezo.Palplus.Machine
             }
 
             return Transform(data.Data);
-        }
-
-        /// <summary>Encrypts text so that DecryptData gives its UTF-8 bytes back.</summary>
-        public static EncryptedData EncryptData(string text)
-        {
-            if (text == null)
-            {
-                throw new ArgumentNullException("text");
-            }
-
-            return new EncryptedData(Transform(Encoding.UTF8.GetBytes(text)));
         }
 
         private static byte[] Transform(byte[] input)
@@ -132,17 +108,14 @@ namespace Telbezo.Palplus.Machine
         /// </summary>
         private sealed class Client : IClient
         {
-            internal Client(Guid clientId, ClientLocation location, string role, string description)
+            internal Client(Guid clientId, string role, string description)
             {
                 this.ClientId = clientId;
-                this.Location = location;
                 this.Role = role;
                 this.Description = description;
             }
 
             public Guid ClientId { get; private set; }
-
-            public ClientLocation Location { get; private set; }
 
             public string Role { get; private set; }
 

@@ -59,18 +59,6 @@ namespace Telbezo.Palplus.Machine
             }
         }
 
-        /// <summary>The names of the parameters set on the object.</summary>
-        public IEnumerable<string> ParameterNames
-        {
-            get
-            {
-                lock (this.syncObject)
-                {
-                    return this.parameters.Keys.ToList();
-                }
-            }
-        }
-
         /// <summary>True when the object's description has the capability.</summary>
         public bool HasCapability(string capabilityName)
         {
@@ -146,12 +134,6 @@ namespace Telbezo.Palplus.Machine
 
         /// <summary>The description name.</summary>
         public string Name { get; private set; }
-
-        /// <summary>The capability names.</summary>
-        public IEnumerable<string> Capabilities
-        {
-            get { return this.capabilities; }
-        }
 
         /// <summary>True when the description has the capability.</summary>
         public bool HasCapability(string capabilityName)

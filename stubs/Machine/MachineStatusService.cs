@@ -7,14 +7,12 @@ using Telbezo.Palplus.PalPlusApi;
 namespace Telbezo.Palplus.Machine
 {
     /// <summary>
-    /// Records notifications and status messages, keeps subscriptions, and raises notifications on request.
+    /// Records notifications, hands out subscription ids, and raises notifications on request.
     /// </summary>
     public sealed class MachineStatusService : IMachineStatusService
     {
         private readonly object syncObject = new object();
         private readonly List<Notification> notifications = new List<Notification>();
-        private readonly List<StatusMessage> statusMessages = new List<StatusMessage>();
-        private readonly Dictionary<int, StatusSubscriptionData> subscriptions = new Dictionary<int, StatusSubscriptionData>();
         private int lastSubscriptionId;
 
         /// <summary>Raised when the machine sends a notification.</summary>
@@ -32,30 +30,6 @@ namespace Telbezo.Palplus.Machine
             }
         }
 
-        /// <summary>The status messages emitted, in order.</summary>
-        public IList<StatusMessage> StatusMessages
-        {
-            get
-            {
-                lock (this.syncObject)
-                {
-                    return this.statusMessages.ToList();
-                }
-            }
-        }
-
-        /// <summary>The ids of the subscriptions that are active.</summary>
-        public IList<int> SubscriptionIds
-        {
-            get
-            {
-                lock (this.syncObject)
-                {
-                    return this.subscriptions.Keys.ToList();
-                }
-            }
-        }
-
         /// <summary>Records the notification.</summary>
         public void Notify(Notification notification)
         {
@@ -65,38 +39,27 @@ namespace Telbezo.Palplus.Machine
             }
         }
 
-        /// <summary>Records the status message.</summary>
+        /// <summary>Accepts the status message (the stand-in has no display).</summary>
         public void EmitStatusMessage(int level, StatusMessage message)
         {
             if (message == null)
             {
                 throw new ArgumentNullException("message");
             }
-
-            lock (this.syncObject)
-            {
-                this.statusMessages.Add(message);
-            }
         }
 
-        /// <summary>Adds the subscription and returns its id.</summary>
+        /// <summary>Returns a new subscription id.</summary>
         public int AddDataLoggingSubscription(Guid clientId, StatusSubscriptionData subscription)
         {
             lock (this.syncObject)
             {
-                this.lastSubscriptionId++;
-                this.subscriptions.Add(this.lastSubscriptionId, subscription);
-                return this.lastSubscriptionId;
+                return ++this.lastSubscriptionId;
             }
         }
 
-        /// <summary>Removes the subscription.</summary>
+        /// <summary>Ends the subscription (the stand-in logs no data).</summary>
         public void RemoveDataLoggingSubscription(int subscriptionId)
         {
-            lock (this.syncObject)
-            {
-                this.subscriptions.Remove(subscriptionId);
-            }
         }
 
         /// <summary>Raises NotificationReceived, as the terminal does.</summary>

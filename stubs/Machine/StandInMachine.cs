@@ -1,7 +1,6 @@
 // Stand-in for the robot's controller (a device): the six machine services together, and what tests and the example call.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using Telbezo.Palplus.Base;
 using Telbezo.Palplus.Base.Session;
 using Telbezo.Palplus.PalPlusApi;
@@ -88,24 +87,6 @@ namespace Telbezo.Palplus.Machine
         public MachineObject GetMachineObject(string name)
         {
             return this.DataService.FindByName(name);
-        }
-
-        /// <summary>Fires the signal object of that name (e.g. "GC1.Ready"): sets its Timestamp, which raises MachineObjectChanged.</summary>
-        public void FireSignal(string signalName)
-        {
-            var signal = this.DataService.FindByName(signalName);
-            if (signal == null || signal.DescriptionName != "SignalDescription")
-            {
-                throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "No signal object '{0}'.", signalName), "signalName");
-            }
-
-            signal.SetValue("Timestamp", DateTime.Now);
-        }
-
-        /// <summary>Encrypts a script so that DecryptData gives it back.</summary>
-        public static EncryptedData EncryptData(string text)
-        {
-            return MachineLocalService.EncryptData(text);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Telbezo.Palplus.Machine
     public static class WorkspaceBuilder
     {
         /// <summary>The activities the stand-in machine knows.</summary>
-        public static readonly IList<string> ActivityNames = new[]
+        private static readonly IList<string> ActivityNames = new[]
         {
             "ResetAfterSample", "MoveToHome", "Reset", "WaitForCentrifugeMechanicalStop",
             "ResetCentrifugeEmergencyShutdownUtility", "Move", "Aspirate", "Dispense", "Wash",
@@ -61,7 +61,7 @@ namespace Telbezo.Palplus.Machine
         /// Adds a chromatograph named like the role (LC when the role starts with "LC", else GC)
         /// with its signal objects "role.Injected" and "role.Ready".
         /// </summary>
-        public static MachineObject AddChromatograph(MachineDataService dataService, string role)
+        private static void AddChromatograph(MachineDataService dataService, string role)
         {
             if (dataService == null)
             {
@@ -83,7 +83,6 @@ namespace Telbezo.Palplus.Machine
             chromatograph.SetValue("InjectedSignals", new[] { injected.GetReference() });
             chromatograph.SetValue("IsReady", true);
             chromatograph.SetValue("RunTime", 2.0d);
-            return chromatograph;
         }
     }
 }

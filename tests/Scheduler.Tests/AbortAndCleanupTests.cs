@@ -7,7 +7,9 @@ using Telbezo.Palplus.Base.Exceptions;
 using Telbezo.Palplus.PalPlusApi;
 using Telbezo.Palplus.SampleLibrary;
 using Telbezo.Palplus.SampleLibrary.TimingInformation;
+using Telbezo.Palplus.Scheduler.DtoImplementation;
 using Telbezo.Palplus.Scheduler.Implementation;
+using Telbezo.Palplus.Scheduler.Local;
 using Xunit;
 
 namespace Telbezo.Palplus.Scheduler.Tests
@@ -42,6 +44,19 @@ namespace Telbezo.Palplus.Scheduler.Tests
                    "block Wash Robot\n" +
                    "Wash Duration=0.3\n" +
                    "end\n";
+        }
+
+        /// <summary>Stores the timing of OverlapMethod's blocks for the sample's method, so its batch runs overlapped at once.</summary>
+        private static void StoreTiming(TestScheduler scheduler, ISample sample)
+        {
+            var blocks = new List<IActionBlockTimingInformation>
+            {
+                new ActionBlockTimingInformation(1, ActionBlockType.SampleHandling, ResourceType.Robot, string.Empty, 0, 0, 1, ActionBlockState.Created),
+                new ActionBlockTimingInformation(2, ActionBlockType.Wait, ResourceType.Robot, string.Empty, 0, 1, 4, ActionBlockState.Created),
+                new ActionBlockTimingInformation(3, ActionBlockType.Wash, ResourceType.Robot, string.Empty, 0, 5, 1, ActionBlockState.Created)
+            };
+            ((LocalSchedulerService)scheduler.Host.Service).WriteTimingInformationData(sample.Script.MethodName, sample.Script.MethodHash,
+                                                                                      new SampleTimingInformation(string.Empty, 0, blocks));
         }
 
         private static SchedulerController Controller(TestScheduler scheduler)
@@ -79,7 +94,7 @@ namespace Telbezo.Palplus.Scheduler.Tests
             }
             else
             {
-                scheduler.Execution.ExecuteSamples(scheduler.ClientId, samples, mode == "overlapped");
+                scheduler.Execution.ExecuteSamples(scheduler.ClientId, samples, mode == "overlapped" || mode == "stored");
             }
         }
 
@@ -137,36 +152,58 @@ namespace Telbezo.Palplus.Scheduler.Tests
             }
         }
 
+        /// <summary>
+        /// "overlapped": S1 is in its timing run, the others wait outside the executor; "stored": the timing is
+        /// stored, so the queued jobs are in the executor when stopped. Either way the batch must end (lock returned).
+        /// </summary>
         [Theory]
         [InlineData("single")]
         [InlineData("standard")]
+        [InlineData("overlapped")]
+        [InlineData("stored")]
         public void StopMySamplesLetsTheRunningSampleFinishAndTakesOutTheQueuedOnes(string mode)
         {
             using (var scheduler = new TestScheduler())
             {
-                var samples = scheduler.CreateSamples(ShortMethod.Replace("0.5", "2"), "S1").Concat(scheduler.CreateSamples(ShortMethod, "S2", "S3")).ToList();
+                var overlapped = mode == "overlapped" || mode == "stored";
+                var samples = overlapped
+                    ? scheduler.CreateSamples(OverlapMethod(), "S1", "S2", "S3")
+                    : scheduler.CreateSamples(ShortMethod.Replace("0.5", "2"), "S1").Concat(scheduler.CreateSamples(ShortMethod, "S2", "S3")).ToList();
+                if (mode == "stored")
+                {
+                    StoreTiming(scheduler, samples[0]);
+                }
                 Run(scheduler, mode, samples);
                 scheduler.WaitForState("S1", SampleState.Running);
-                TestScheduler.WaitUntil(() => scheduler.Administration.GetNumberOfQueuedSamples(scheduler.ClientId) == 2, 2);
+                if (!overlapped)
+                {
+                    TestScheduler.WaitUntil(() => scheduler.Administration.GetNumberOfQueuedSamples(scheduler.ClientId) == 2, 2);
+                }
 
                 scheduler.Execution.StopMySamples(scheduler.ClientId);
 
                 scheduler.WaitForState("S1", SampleState.Finished, 15);
-                Thread.Sleep(1000);
+                TestScheduler.WaitUntil(() => !Controller(scheduler).Locking.HasAnyLock(), 5);
                 foreach (var id in new[] { "S2", "S3" })
                 {
                     var states = scheduler.StatesOf(id);
                     Assert.True(!states.Contains(SampleState.Running) && states.Last().IsFinal(), id + " was not taken out: " + string.Join(",", states));
                 }
-                Assert.Equal(0, Count(scheduler, "Move", "Sample.S2") + Count(scheduler, "Move", "Sample.S3"));
+                Assert.Equal(0, scheduler.Machine.ExecutedActivities.Count(a => a.ScopeName == "Sample.S2" || a.ScopeName == "Sample.S3"));
             }
         }
 
+        /// <summary>
+        /// The overlapped rows have stored timing: S2's job is queued in the executor when S1 fails, and nothing
+        /// runs any more when the reaction comes.
+        /// </summary>
         [Theory]
-        [InlineData(ErrorReaction.Abort, true, SampleState.Aborted)]
-        [InlineData(ErrorReaction.StopMySamples, false, SampleState.Deleted)]
-        [InlineData(ErrorReaction.Continue, true, SampleState.Finished)]
-        public void FailedActivityEndsInErrorAndTheSettingsDecideTheRest(ErrorReaction reaction, bool resetOnError, SampleState second)
+        [InlineData(ErrorReaction.Abort, true, SampleState.Aborted, false)]
+        [InlineData(ErrorReaction.StopMySamples, false, SampleState.Deleted, false)]
+        [InlineData(ErrorReaction.Continue, true, SampleState.Finished, false)]
+        [InlineData(ErrorReaction.Abort, false, SampleState.Aborted, true)]
+        [InlineData(ErrorReaction.StopMySamples, true, SampleState.Aborted, true)]
+        public void FailedActivityEndsInErrorAndTheSettingsDecideTheRest(ErrorReaction reaction, bool resetOnError, SampleState second, bool overlapped)
         {
             using (var scheduler = new TestScheduler())
             {
@@ -176,13 +213,20 @@ namespace Telbezo.Palplus.Scheduler.Tests
                     settings.AutomaticResetOnError = resetOnError;
                 }, () =>
                 {
-                    var samples = scheduler.CreateSamples(FailMethod, "S1").Concat(scheduler.CreateSamples(ShortMethod, "S2")).ToList();
-                    scheduler.Execution.ExecuteSamples(scheduler.ClientId, samples, false);
+                    var samples = overlapped
+                        ? scheduler.CreateSamples(OverlapMethod().Replace("Move Target=TrayHolder Duration=0.3", "Fail"), "S1", "S2")
+                        : scheduler.CreateSamples(FailMethod, "S1").Concat(scheduler.CreateSamples(ShortMethod, "S2")).ToList();
+                    if (overlapped)
+                    {
+                        StoreTiming(scheduler, samples[0]);
+                    }
+                    scheduler.Execution.ExecuteSamples(scheduler.ClientId, samples, overlapped);
 
                     scheduler.WaitForState("S1", SampleState.Error);
                     scheduler.WaitForState("S2", second);
                     Assert.Equal(resetOnError ? 1 : 0, Count(scheduler, "ResetAfterSample", "Sample.S1"));
-                    Assert.Equal(second == SampleState.Finished ? 1 : 0, Count(scheduler, "Move", "Sample.S2"));
+                    Assert.Equal(second == SampleState.Finished ? 1 : 0, scheduler.Machine.ExecutedActivities.Count(a => a.ScopeName == "Sample.S2"));
+                    TestScheduler.WaitUntil(() => !Controller(scheduler).Locking.HasAnyLock(), 5);
                 });
             }
         }

@@ -14,6 +14,11 @@ namespace Telbezo.Palplus.Scheduler.Tests
 {
     public class AdministrationTests : IDisposable
     {
+        public AdministrationTests()
+        {
+            Dispose();
+        }
+
         public void Dispose()
         {
             SchedulerSettings.Instance().WriteSettings(new PersistentSchedulerSettings());

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 
 namespace Telbezo.Palplus.Base
@@ -10,8 +9,8 @@ namespace Telbezo.Palplus.Base
     {
         private static readonly string defaultRoot = Path.Combine(Path.GetTempPath(), "Telbezo.Palplus");
 
-        private static volatile string objectDataStorePath = Path.Combine(defaultRoot, "ObjectDataStore");
-        private static volatile string tempPath = Path.Combine(defaultRoot, "Temp");
+        private static readonly string objectDataStorePath = Path.Combine(defaultRoot, "ObjectDataStore");
+        private static readonly string tempPath = Path.Combine(defaultRoot, "Temp");
 
         /// <summary>
         /// Directory for the application's persistent data; created when missing.
@@ -19,15 +18,6 @@ namespace Telbezo.Palplus.Base
         public static string ObjectDataStorePath
         {
             get { return EnsureDirectory(objectDataStorePath); }
-            set
-            {
-                if (string.IsNullOrEmpty(value))
-                {
-                    throw new ArgumentNullException("value");
-                }
-
-                objectDataStorePath = value;
-            }
         }
 
         /// <summary>
@@ -36,15 +26,6 @@ namespace Telbezo.Palplus.Base
         public static string TempPath
         {
             get { return EnsureDirectory(tempPath); }
-            set
-            {
-                if (string.IsNullOrEmpty(value))
-                {
-                    throw new ArgumentNullException("value");
-                }
-
-                tempPath = value;
-            }
         }
 
         /// <summary>

@@ -35,17 +35,6 @@ namespace Telbezo.Palplus.Base
             return new MachineObjectReference(objectId, null, null, null);
         }
 
-        /// <summary>A reference to the object with that name.</summary>
-        public static MachineObjectReference FromName(string objectName)
-        {
-            if (string.IsNullOrEmpty(objectName))
-            {
-                throw new ArgumentNullException("objectName");
-            }
-
-            return new MachineObjectReference(Guid.Empty, objectName, null, null);
-        }
-
         /// <summary>A reference to the objects with that capability.</summary>
         public static MachineObjectReference FromCapability(string capabilityName)
         {

@@ -60,18 +60,14 @@ namespace Telbezo.Palplus.PalPlusApi
         /// <summary>
         /// Creates the event data.
         /// </summary>
-        public ActivityEventData(string activityName, string eventName, DateTime timeStamp)
+        public ActivityEventData(string activityName, DateTime timeStamp)
         {
             this.ActivityName = activityName;
-            this.EventName = eventName;
             this.TimeStamp = timeStamp;
         }
 
         /// <summary>Name of the activity.</summary>
         public string ActivityName { get; private set; }
-
-        /// <summary>Name of the event.</summary>
-        public string EventName { get; private set; }
 
         /// <summary>When the event happened.</summary>
         public DateTime TimeStamp { get; private set; }

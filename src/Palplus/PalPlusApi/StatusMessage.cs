@@ -18,7 +18,6 @@ namespace Telbezo.Palplus.PalPlusApi
                 throw new ArgumentNullException("messageKey");
             }
 
-            this.ClientId = clientId;
             this.MessageKey = messageKey;
             this.Text = text;
             this.Arguments = args ?? new object[0];
@@ -31,9 +30,6 @@ namespace Telbezo.Palplus.PalPlusApi
             : this(Guid.Empty, messageKey, text, null)
         {
         }
-
-        /// <summary>The client the message belongs to; Guid.Empty for none.</summary>
-        public Guid ClientId { get; private set; }
 
         /// <summary>The message key.</summary>
         public string MessageKey { get; private set; }

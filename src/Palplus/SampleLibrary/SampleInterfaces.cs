@@ -31,7 +31,7 @@ namespace Telbezo.Palplus.SampleLibrary
         /// <summary>Status object of the current state.</summary>
         ISampleStatus Status { get; }
 
-        /// <summary>True once Execute has ended.</summary>
+        /// <summary>True once Execute has ended, or once the sample has ended without running.</summary>
         bool IsTerminated { get; }
 
         /// <summary>Suppresses the cleanup and reset after the sample.</summary>

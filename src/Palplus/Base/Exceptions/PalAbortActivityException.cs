@@ -1,5 +1,3 @@
-using System;
-
 namespace Telbezo.Palplus.Base.Exceptions
 {
     /// <summary>
@@ -10,12 +8,6 @@ namespace Telbezo.Palplus.Base.Exceptions
         /// <summary>Creates the exception with a message.</summary>
         public PalAbortActivityException(string message)
             : base(message)
-        {
-        }
-
-        /// <summary>Creates the exception with a message and the exception that caused it.</summary>
-        public PalAbortActivityException(string message, Exception innerException)
-            : base(message, innerException)
         {
         }
     }

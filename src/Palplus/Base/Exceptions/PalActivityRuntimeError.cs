@@ -13,10 +13,6 @@ namespace Telbezo.Palplus.Base.Exceptions
         public PalActivityRuntimeError(string message, PalError code, Exception innerException, string messageKey)
             : base(message, (int)code, innerException)
         {
-            this.MessageKey = messageKey;
         }
-
-        /// <summary>The status message key of the error text.</summary>
-        public string MessageKey { get; private set; }
     }
 }

@@ -5,9 +5,6 @@ namespace Telbezo.Palplus.Base.Exceptions
     /// </summary>
     public enum PalError
     {
-        /// <summary>No error code.</summary>
-        None = 0,
-
         /// <summary>The scheduler could not do a fake injection.</summary>
         Scheduler_FakeInjectionFailed = 8001
     }

@@ -8,9 +8,6 @@ namespace Telbezo.Palplus.Base.ParameterFramework
     [Flags]
     public enum ParameterFragment
     {
-        /// <summary>No parameters.</summary>
-        None = 0,
-
         /// <summary>Base data and parameters.</summary>
         BaseAndParameters = 1,
 

@@ -27,25 +27,17 @@ namespace Telbezo.Palplus.Base.Performance
             }
 
             this.Name = name;
-            this.Category = category;
-            this.Description = description;
         }
 
         /// <summary>Name of the counter.</summary>
         public string Name { get; private set; }
-
-        /// <summary>Category of the counter.</summary>
-        public PerformanceCounterCategory Category { get; private set; }
-
-        /// <summary>Description of the counter.</summary>
-        public string Description { get; private set; }
 
         /// <summary>
         /// A reading of this counter with the value, taken now.
         /// </summary>
         public PerformanceReading CreateReading(int value)
         {
-            return new PerformanceReading(this, value, DateTime.Now);
+            return new PerformanceReading(this, value);
         }
     }
 
@@ -57,7 +49,7 @@ namespace Telbezo.Palplus.Base.Performance
         /// <summary>
         /// Creates a reading.
         /// </summary>
-        public PerformanceReading(PerformanceCounter counter, int value, DateTime timeStamp)
+        public PerformanceReading(PerformanceCounter counter, int value)
         {
             if (counter == null)
             {
@@ -66,7 +58,6 @@ namespace Telbezo.Palplus.Base.Performance
 
             this.Counter = counter;
             this.Value = value;
-            this.TimeStamp = timeStamp;
         }
 
         /// <summary>The counter read.</summary>
@@ -74,8 +65,5 @@ namespace Telbezo.Palplus.Base.Performance
 
         /// <summary>The value read.</summary>
         public int Value { get; private set; }
-
-        /// <summary>When the value was read.</summary>
-        public DateTime TimeStamp { get; private set; }
     }
 }

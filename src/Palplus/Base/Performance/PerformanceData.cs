@@ -35,16 +35,7 @@ namespace Telbezo.Palplus.Base.Performance
     /// </summary>
     public interface IPerformanceDataProvider
     {
-        /// <summary>Name of the provider.</summary>
-        string Name { get; }
-
-        /// <summary>The counters the provider reports.</summary>
-        IEnumerable<PerformanceCounter> PerformanceCounters { get; }
-
         /// <summary>Adds the provider's readings of the category.</summary>
         void CollectPerformanceData(PerformanceData readings, PerformanceCounterCategory category);
-
-        /// <summary>Resets the provider's counters.</summary>
-        void Reset();
     }
 }

@@ -103,7 +103,7 @@ namespace Telbezo.Palplus.SampleLibrary.Implementation
         /// <summary>The batch.</summary>
         public ISampleBatch Batch { get; set; }
 
-        /// <summary>True once Execute has ended.</summary>
+        /// <summary>True once Execute has ended, or once the sample has ended without running.</summary>
         public bool IsTerminated
         {
             get { return this.isTerminated; }
@@ -133,6 +133,10 @@ namespace Telbezo.Palplus.SampleLibrary.Implementation
                 this.status = newStatus;
                 this.state = newStatus.State;
                 newState = this.state;
+                if (newState.IsFinal() && !this.executing)
+                {
+                    this.isTerminated = true;
+                }
             }
 
             if (oldState != newState)
@@ -320,7 +324,7 @@ namespace Telbezo.Palplus.SampleLibrary.Implementation
             }
             catch (PalException exception)
             {
-                if (environment.AbortRequested)
+                if (this.IsAbortPending(environment))
                 {
                     finalState = SampleState.Aborted;
                     this.LogError("Sample aborted.", exception);
@@ -525,9 +529,14 @@ namespace Telbezo.Palplus.SampleLibrary.Implementation
             this.Raise(this.SampleTerminated, "SampleTerminated");
         }
 
-        private static void ThrowIfAbortRequested(VisitorEnvironment environment)
+        private bool IsAbortPending(VisitorEnvironment environment)
         {
-            if (environment.AbortRequested)
+            return environment.AbortRequested || this.state == SampleState.Aborting;
+        }
+
+        private void ThrowIfAbortRequested(VisitorEnvironment environment)
+        {
+            if (this.IsAbortPending(environment))
             {
                 throw new SampleAbortedException();
             }

@@ -12,11 +12,6 @@ namespace Telbezo.Palplus.SampleLibrary.Resources
     /// </summary>
     public interface IOverlappingResource
     {
-        /// <summary>Id of the machine object.</summary>
-        Guid ObjectId { get; }
-
-        /// <summary>Current name of the machine object.</summary>
-        string Name { get; }
     }
 
     /// <summary>

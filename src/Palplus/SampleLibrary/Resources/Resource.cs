@@ -50,7 +50,7 @@ namespace Telbezo.Palplus.SampleLibrary.Resources
         /// <summary>
         /// True when no open booked block of a listed job overlaps [start, end) on that position.
         /// </summary>
-        public bool IsFree(int start, int end, int index)
+        private bool IsFree(int start, int end, int index)
         {
             lock (allocations)
             {

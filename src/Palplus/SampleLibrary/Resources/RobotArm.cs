@@ -14,10 +14,6 @@ namespace Telbezo.Palplus.SampleLibrary.Resources
         public RobotArm(string identifier, RobotResources robotResource)
             : base(identifier, ResourceType.Robot, 1)
         {
-            this.RobotResource = robotResource;
         }
-
-        /// <summary>The robot resource the arm stands for.</summary>
-        public RobotResources RobotResource { get; private set; }
     }
 }

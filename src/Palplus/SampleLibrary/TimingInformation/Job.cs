@@ -133,7 +133,7 @@ namespace Telbezo.Palplus.SampleLibrary.TimingInformation
         }
 
         /// <summary>
-        /// Cancels a queued job: its open blocks become Cancelled.
+        /// Cancels a queued job: its open blocks become Cancelled and its sample, which will not run, is aborted.
         /// </summary>
         public void Delete()
         {
@@ -141,6 +141,7 @@ namespace Telbezo.Palplus.SampleLibrary.TimingInformation
             {
                 actionBlock.Cancel();
             }
+            AssociatedSample.RequestAbort();
         }
 
         /// <summary>
