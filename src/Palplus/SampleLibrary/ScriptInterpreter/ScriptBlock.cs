@@ -1,3 +1,4 @@
+// Part of the stand-in for the script language (see ScriptInterpreter/ScriptLanguage.cs): the product's own interpreter is not available.
 namespace Telbezo.Palplus.SampleLibrary.ScriptInterpreter
 {
     using System.Collections.Generic;
