@@ -26,7 +26,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
     internal static class SampleProcessorExtensions
     {
         /// <summary>
-        /// Chains the processors in order and returns the first.
+        /// Chains the processors in order and returns the chain, which leaves a sample that has ended alone.
         /// </summary>
         public static ISampleProcessor BuildProcessingPipeline(this IEnumerable<ISampleProcessor> processors)
         {
@@ -36,7 +36,36 @@ namespace Telbezo.Palplus.Scheduler.Execution
             {
                 first.AppendProcessor(processor);
             }
-            return first;
+            return new SettledSampleFilter(first);
+        }
+
+        /// <summary>
+        /// Heads a chain: a sample that has ended (refused or aborted) before or in the chain fails only
+        /// itself, not its batch, and no later stage processes it.
+        /// </summary>
+        private sealed class SettledSampleFilter : ISampleProcessor
+        {
+            private readonly ISampleProcessor chain;
+
+            public SettledSampleFilter(ISampleProcessor chain)
+            {
+                this.chain = chain;
+            }
+
+            public bool ProcessSample(ISample sample)
+            {
+                return sample.State.IsFinal() || this.chain.ProcessSample(sample) || sample.State.IsFinal();
+            }
+
+            public bool ProcessBatch(ISampleBatch batch)
+            {
+                return this.chain.ProcessBatch(batch);
+            }
+
+            public void AppendProcessor(ISampleProcessor processor)
+            {
+                this.chain.AppendProcessor(processor);
+            }
         }
     }
 }

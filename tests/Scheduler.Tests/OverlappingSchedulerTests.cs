@@ -144,6 +144,27 @@ namespace Telbezo.Palplus.Scheduler.Tests
             }
         }
 
+        /// <summary>An invalid sample of an overlapping batch is refused; the others run and the next batch is taken.</summary>
+        [Fact]
+        public void InvalidSampleOfOverlappingBatchIsRefusedAndTheOthersRun()
+        {
+            using (var scheduler = new TestScheduler())
+            {
+                var valid = scheduler.CreateSamples(Overlappable, "X1", "X3", "X4");
+                var invalid = scheduler.CreateSamples(Overlappable.Replace("Wash\n", "Polish\n"), "X2");
+                WriteTiming(Store(scheduler), valid[0], 1);
+
+                scheduler.Execution.ExecuteSampleBatch(scheduler.ClientId, new List<ISample> { valid[0], invalid[0], valid[1] }, true);
+
+                scheduler.WaitForState("X2", SampleState.Refused);
+                scheduler.WaitForState("X1", SampleState.Finished);
+                scheduler.WaitForState("X3", SampleState.Finished);
+                Assert.Contains("unknown activity 'Polish'", invalid[0].Context.ErrorLogger.LastErrorReason);
+                scheduler.Execution.ExecuteSampleBatch(scheduler.ClientId, new List<ISample> { valid[2] }, true);
+                scheduler.WaitForState("X4", SampleState.Finished);
+            }
+        }
+
         /// <summary>The analyzer step (planned 1 s) lasts until the ready signal, 3 s after the injection.</summary>
         [Fact]
         public void AnalyzerStepFinishesOnTheChromatographsReadySignal()
