@@ -653,13 +653,13 @@ namespace Telbezo.Palplus.Scheduler.Implementation
             // throws exception on failure
             this.lockAndRoleManager.HasLockAndThrowExceptionIfNot(clientId);
 
-            SchedulerKind kindOfScheduler = useOverlappingScheduler
-                ? SchedulerKind.OverlappingScheduler
-                : SchedulerKind.StandardScheduler;
-            // When Locking reports a robot lock for this scheduler kind, the samples are parked.
+            SchedulerKind otherKindOfScheduler = useOverlappingScheduler
+                ? SchedulerKind.StandardScheduler
+                : SchedulerKind.OverlappingScheduler;
+            // When Locking reports a robot lock for the other scheduler kind, the samples are parked.
             // They are queued later from OnRobotLockReturned, and no batch or batch id exists
             // until then.
-            if(Locking.HasRobotLock(kindOfScheduler))
+            if(Locking.HasRobotLock(otherKindOfScheduler))
             {
                 this.RetryWhenRobotLockFree(clientId, samples, useOverlappingScheduler);
                 return;

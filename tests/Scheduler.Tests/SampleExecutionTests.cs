@@ -107,6 +107,37 @@ namespace Telbezo.Palplus.Scheduler.Tests
             }
         }
 
+        /// <summary>
+        /// Standard samples handed in while a standard sample runs are queued at once and run after it, each
+        /// under the client that handed it in.
+        /// </summary>
+        [Fact]
+        public void StandardSamplesHandedInWhileOneRunsAreQueuedUnderTheirOwnClients()
+        {
+            using (var scheduler = new TestScheduler(true, "GC1", "GC2"))
+            {
+                var clients = Collect(add => scheduler.Execution.SampleStateChanged += (s, e) => add(e.SampleId + " " + e.ClientId));
+                var other = Guid.NewGuid().ToString();
+                scheduler.Machine.OpenCdsClientSession(new Guid(other), "GC2", "Other CDS");
+                Assert.True(scheduler.Administration.Lock(other, "Other CDS"));
+                scheduler.Execution.ExecuteSamples(scheduler.ClientId, scheduler.CreateSamples(SlowMethod, "S1"), false);
+                scheduler.WaitForState("S1", SampleState.Running, 5);
+
+                scheduler.Execution.ExecuteSamples(scheduler.ClientId, scheduler.CreateSamples(SlowMethod, "S2", "S3"), false);
+                scheduler.Execution.ExecuteSamples(other, scheduler.CreateSamples(SlowMethod, "B1"), false);
+
+                Assert.All(new[] { "S2", "S3", "B1" }, id => Assert.Equal(SampleState.Queued, scheduler.StatesOf(id).FirstOrDefault()));
+                scheduler.WaitForState("S3", SampleState.Finished, 15);
+                scheduler.WaitForState("B1", SampleState.Finished, 15);
+                Assert.All(new[] { "S2", "S3", "B1" }, id => Assert.Equal(RunToEnd, scheduler.StatesOf(id)));
+                var order = scheduler.Machine.ExecutedActivities.Select(a => a.ScopeName).Where(n => n.StartsWith("Sample.")).Distinct().ToList();
+                Assert.Equal("Sample.S1", order[0]);
+                Assert.True(order.IndexOf("Sample.S2") < order.IndexOf("Sample.S3"));
+                Assert.All(Snapshot(clients).Where(c => c.StartsWith("B1")), c => Assert.Equal("B1 " + other, c));
+                Assert.All(Snapshot(clients).Where(c => c.StartsWith("S3")), c => Assert.Equal("S3 " + scheduler.ClientId, c));
+            }
+        }
+
         [Fact]
         public void ExecutionLogIsReadableAsXmlAndAsData()
         {
