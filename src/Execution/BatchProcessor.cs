@@ -115,12 +115,13 @@ namespace Telbezo.Palplus.Scheduler.Execution
             if (thread != null)
             {
                 // The terminate batch goes to the front of the queue to wake the worker soon. If
-                // the thread has not ended after 5000 ms, it is aborted.
+                // the thread has not ended after 5000 ms, it is left to end by itself: it is a
+                // background thread and ends once its current batch is done.
                 AddPriorityBatch(Batch.TerminateBatch);
 
                 if (!thread.Join(5000))
                 {
-                    thread.Abort();
+                    logger.Warn("Batch Processor thread did not end within 5000 ms; it is left to end by itself.");
                 }
 
                 thread = null;

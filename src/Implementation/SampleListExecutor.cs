@@ -449,11 +449,11 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                 if (disposing)
                 {
                     this.isShutDownRequested = true;
-                    // The worker gets 5000 ms to leave DoWork. After that, Thread.Abort raises
-                    // ThreadAbortException in it, which DoWork logs and rethrows.
+                    // The worker gets 5000 ms to leave DoWork. After that it is left to end by
+                    // itself: it is a background thread and leaves DoWork once its current sample ends.
                     if (!this.worker.Join(5000))
                     {
-                        this.worker.Abort();
+                        logger.Warn("SampleList Executor thread did not end within 5000 ms; it is left to end by itself.");
                     }
 
                     // Handlers are removed before the wait handle is closed, so list events no

@@ -1329,6 +1329,13 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                 if(this.State != ServiceState.Stopped)
                     return;
 
+                // A restart after Stop hears client sessions again and is disposed by the next Stop.
+                if (this.disposed)
+                {
+                    this.machineLocalService.ClientStateChanged += this.HandleClientStateChanged;
+                    this.disposed = false;
+                }
+
                 this.sampleListExecutor = new SampleListExecutor(this.localSampleList,
                                                                  this.machineObjectDataCache,
                                                                  this.ResourceAccess,

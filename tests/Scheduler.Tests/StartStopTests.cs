@@ -27,6 +27,25 @@ namespace Telbezo.Palplus.Scheduler.Tests
             }
         }
 
+        /// <summary>A restarted scheduler hears client sessions again: one opened afterwards locks, runs and loses its lock on time-out.</summary>
+        [Fact]
+        public void RestartedSchedulerHearsClientSessionsOpenedAfterwards()
+        {
+            using (var scheduler = new TestScheduler(false, "GC1", "GC2"))
+            {
+                scheduler.Host.Scheduler.Stop();
+                scheduler.Host.Scheduler.Start();
+                var clientId = Guid.NewGuid();
+                scheduler.Machine.OpenCdsClientSession(clientId, "GC2", "Later CDS");
+
+                Assert.True(scheduler.Administration.Lock(clientId.ToString(), "Later CDS"));
+                scheduler.Execution.ExecuteSample(clientId.ToString(), scheduler.CreateSamples(TestScheduler.Method, "R1")[0]);
+                scheduler.WaitForState("R1", SampleState.Finished);
+                scheduler.Machine.TimeOutClientSession(clientId);
+                Assert.Empty(scheduler.Administration.GetConnectedCds());
+            }
+        }
+
         [Fact]
         public void PerformanceProviderReportsTheQueuedSamples()
         {

@@ -32,19 +32,19 @@ namespace Telbezo.Palplus.PalPlusApi
         /// <summary>Validates the sample for the client.</summary>
         bool ValidateSample(string clientId, ISample sampleToValidate, out ErrorLogger errorLogger);
 
-        /// <summary>Validates the sample for the service's own client.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         bool ValidateSample(ISample sampleToValidate, out ErrorLogger errorLogger);
 
         /// <summary>Validates the method for the client.</summary>
         bool ValidateMethod(string clientId, IMethod methodToValidate, out ErrorLogger errorLogger);
 
-        /// <summary>Validates the method for the service's own client.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         bool ValidateMethod(IMethod methodToValidate, out ErrorLogger errorLogger);
 
         /// <summary>Validates the procedure for the client.</summary>
         bool ValidateProcedure(string clientId, IProcedure procedureToValidate, out ErrorLogger errorLogger);
 
-        /// <summary>Validates the procedure for the service's own client.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         bool ValidateProcedure(IProcedure procedureToValidate, out ErrorLogger errorLogger);
 
         /// <summary>The parameter descriptions of the procedure's entry procedure.</summary>

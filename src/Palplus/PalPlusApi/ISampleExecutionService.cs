@@ -36,7 +36,7 @@ namespace Telbezo.Palplus.PalPlusApi
         /// <summary>Runs the samples for the client.</summary>
         void ExecuteSamples(string clientId, IEnumerable<ISample> samples, bool useOverlappableScheduler);
 
-        /// <summary>Runs the samples for the service's own client.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         void ExecuteSamples(IEnumerable<ISample> samples, bool useOverlappableScheduler);
 
         /// <summary>Runs the samples as a batch for the client and returns the batch id.</summary>
@@ -45,13 +45,13 @@ namespace Telbezo.Palplus.PalPlusApi
         /// <summary>True when the client can run a sample now.</summary>
         bool CanExecuteSample(string clientId);
 
-        /// <summary>True when the service's own client can run a sample now.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         bool CanExecuteSample();
 
         /// <summary>The execution log of the client's sample.</summary>
         IExecutionLogData GetExecutionLogAsDto(string clientId, string sampleId);
 
-        /// <summary>The execution log of the service's own client's sample.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         IExecutionLogData GetExecutionLogAsDto(string sampleId);
 
         /// <summary>The execution log file of the client's sample.</summary>
@@ -60,13 +60,13 @@ namespace Telbezo.Palplus.PalPlusApi
         /// <summary>Stops the client's samples.</summary>
         void StopMySamples(string clientId);
 
-        /// <summary>Stops the service's own client's samples.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         void StopMySamples();
 
         /// <summary>Aborts the client's samples.</summary>
         void AbortMySamples(string clientId);
 
-        /// <summary>Aborts the service's own client's samples.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         void AbortMySamples();
 
         /// <summary>Aborts the samples of the clients with the role.</summary>

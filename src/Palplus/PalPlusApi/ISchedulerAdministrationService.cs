@@ -44,7 +44,7 @@ namespace Telbezo.Palplus.PalPlusApi
         /// <summary>Writes the scheduler settings for the client.</summary>
         ISchedulerSettings WriteSchedulerSettings(string clientId, ISchedulerSettings newSettings);
 
-        /// <summary>Writes the scheduler settings for the service's own client.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         ISchedulerSettings WriteSchedulerSettings(ISchedulerSettings newSettings);
 
         /// <summary>Text on the system configuration.</summary>
@@ -53,7 +53,7 @@ namespace Telbezo.Palplus.PalPlusApi
         /// <summary>Sets the access mode for the client.</summary>
         void SetAccessMode(string clientId, SchedulerAccessMode newMode);
 
-        /// <summary>Sets the access mode for the service's own client.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         void SetAccessMode(SchedulerAccessMode newMode);
 
         /// <summary>The access mode.</summary>
@@ -62,19 +62,19 @@ namespace Telbezo.Palplus.PalPlusApi
         /// <summary>True when the client could take the lock.</summary>
         bool CanLock(string clientId);
 
-        /// <summary>True when the service's own client could take the lock.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         bool CanLock();
 
         /// <summary>Takes the lock for the client; true on success.</summary>
         bool Lock(string clientId, string cdsDescription);
 
-        /// <summary>Takes the lock for the service's own client; true on success.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         bool Lock(string cdsDescription);
 
         /// <summary>Returns the client's lock.</summary>
         void Unlock(string clientId);
 
-        /// <summary>Returns the service's own client's lock.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         void Unlock();
 
         /// <summary>Descriptions of the data systems holding a lock.</summary>
@@ -86,7 +86,7 @@ namespace Telbezo.Palplus.PalPlusApi
         /// <summary>Number of queued samples of the client.</summary>
         int GetNumberOfQueuedSamples(string clientId);
 
-        /// <summary>Number of queued samples of the service's own client.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         int GetNumberOfQueuedSamples();
 
         /// <summary>Number of running samples.</summary>

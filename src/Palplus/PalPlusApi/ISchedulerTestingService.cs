@@ -21,7 +21,7 @@ namespace Telbezo.Palplus.PalPlusApi
         /// <summary>Runs the sample for the client as a test.</summary>
         void ExecuteSampleForTesting(string clientId, ISample sample, bool executeStepwise, bool suppressAnyCleanupAndReset);
 
-        /// <summary>Runs the sample for the service's own client as a test.</summary>
+        /// <summary>The overload without a client id; the local service refuses it (InvalidOperationException).</summary>
         void ExecuteSampleForTesting(ISample sample, bool executeStepwise, bool suppressAnyCleanupAndReset);
 
         /// <summary>Runs the next activity in stepwise execution.</summary>
