@@ -374,17 +374,18 @@ namespace Telbezo.Palplus.Scheduler.Implementation
             }
 
             SampleExecutionStatus status = SampleExecutionStatus.Empty;
-            // After Start the batch processor gives the status. The local list is used only before
-            // Start, and only while samples are running there.
+            // After Start the batch processor gives the status of a running batch. When it reports
+            // none, the local list gives its running single sample and the samples queued behind it.
             if (this.batchProcessor != null)
             {
                 status = this.batchProcessor.GetExecutionStatus(clientId);
             }
-            else if (this.localSampleList != null && this.localSampleList.RunningSampleCount > 0)
+            if (!status.IsRunning && this.localSampleList != null && this.localSampleList.RunningSampleCount > 0)
             {
                 status.IsRunning = true;
                 var sampleStates = new List<SampleStateInfo>();
-                foreach (var sample in this.localSampleList.FindAll(clientId))
+                foreach (var sample in new[] { this.localSampleList.RunningSample }.Concat(this.localSampleList.FindAll(clientId))
+                                       .Where(s => s != null && (clientId.Length == 0 || s.Context.ClientId == clientId)))
                 {
                     sampleStates.Add(new SampleStateInfo(clientId, sample.SampleId, sample.State));
                 }

@@ -135,6 +135,27 @@ namespace Telbezo.Palplus.Scheduler.Tests
             }
         }
 
+        /// <summary>A sample is validated with its parameter values, as its run will be; its method on its own is not.</summary>
+        [Fact]
+        public void ValidateSampleRefusesAParameterWithoutValue()
+        {
+            using (var scheduler = new TestScheduler())
+            {
+                var creation = scheduler.Creation;
+                var method = creation.CreateMethod("Pick", PickScript);
+                var open = scheduler.Administration.CreateSample("V1", new SampleDescription(method, new[] { new ScriptParameter("Vol", 5) }));
+                var given = scheduler.Administration.CreateSample("V2", new SampleDescription(method, new[] { new ScriptParameter("Tray", "T1"), new ScriptParameter("Vol", 5) }));
+                ErrorLogger openLog, givenLog, methodLog;
+
+                Assert.False(creation.ValidateSample(scheduler.ClientId, open, out openLog));
+                Assert.True(creation.ValidateSample(scheduler.ClientId, given, out givenLog));
+                Assert.True(creation.ValidateMethod(scheduler.ClientId, method, out methodLog));
+
+                Assert.Equal(new[] { "Parse failed: Line 2: parameter '$Tray' has no value." }, openLog.Errors);
+                Assert.False(givenLog.HasErrors || methodLog.HasErrors);
+            }
+        }
+
         [Theory]
         [InlineData("Main", "procedure Main(\nMove\nend\n", "Parse failed: Line 1: invalid procedure header.")]
         [InlineData("Main", "procedure Main()\nMove\n", "Parse failed: Line 3: procedure 'Main' has no 'end'.")]

@@ -55,6 +55,11 @@ namespace Telbezo.Palplus.Scheduler.Tests
                 Assert.Equal(1, scheduler.Administration.GetTotalNumberOfRunningSamples());
                 Assert.Equal(1, scheduler.Administration.GetTotalNumberOfQueuedSamples());
                 Assert.Equal(1, scheduler.Administration.GetNumberOfQueuedSamples(scheduler.ClientId));
+                foreach (var status in new[] { scheduler.Execution.GetSampleExecutionStatus(), scheduler.Execution.GetSampleExecutionStatus(scheduler.ClientId) })
+                {
+                    Assert.True(status.IsRunning);
+                    Assert.Equal(new[] { "S1 Running", "S2 Queued" }, status.SampleStates.Select(s => s.SampleId + " " + s.State));
+                }
                 var running = scheduler.Creation.CurrentlyRunningSample(scheduler.ClientId);
                 Assert.Equal("S1", running.SampleId);
                 Assert.Equal(scheduler.ClientId, running.ClientId);

@@ -43,6 +43,14 @@ namespace Telbezo.Palplus.SampleLibrary.ScriptInterpreter
         protected internal abstract string GetTextToParse(IScriptContext context);
 
         /// <summary>
+        /// The values of the text's $parameters, each of which must then have one; null leaves them open.
+        /// </summary>
+        protected internal virtual IDictionary<string, string> GetParameterValues()
+        {
+            return null;
+        }
+
+        /// <summary>
         /// Parses the script into blocks and applies its directives to the context's environment.
         /// Errors go to the error logger and InvalidReason.
         /// </summary>
@@ -59,7 +67,8 @@ namespace Telbezo.Palplus.SampleLibrary.ScriptInterpreter
                 {
                     var procedures = ScriptLanguage.ReadProcedures(this.GetTextToParse(context), this.EntryPointName);
                     var entry = ScriptLanguage.Find(procedures, this.EntryPointName, 0);
-                    var parsed = ScriptLanguage.BuildBlocks(ScriptLanguage.Flatten(procedures, this.EntryPointName, null, false));
+                    var values = this.GetParameterValues();
+                    var parsed = ScriptLanguage.BuildBlocks(ScriptLanguage.Flatten(procedures, this.EntryPointName, values, values != null));
 
                     var environment = context.Environment;
                     if (environment != null)
@@ -298,6 +307,19 @@ namespace Telbezo.Palplus.SampleLibrary.ScriptInterpreter
         public override string EntryPointName
         {
             get { return this.Source.EntryPoint; }
+        }
+
+        /// <summary>
+        /// The sample's parameter values: method values, overridden by sample-list values of the same name.
+        /// </summary>
+        protected internal override IDictionary<string, string> GetParameterValues()
+        {
+            var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var parameter in this.MethodParameters.Concat(this.SampleListParameters))
+            {
+                values[parameter.Name] = ScriptLanguage.FormatValue(parameter.Value);
+            }
+            return values;
         }
 
         /// <summary>
