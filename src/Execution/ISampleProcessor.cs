@@ -26,7 +26,8 @@ namespace Telbezo.Palplus.Scheduler.Execution
     internal static class SampleProcessorExtensions
     {
         /// <summary>
-        /// Chains the processors in order and returns the chain, which leaves a sample that has ended alone.
+        /// Chains the processors in order and returns the chain, which leaves a sample that has ended alone,
+        /// unless it is a chain of post-processors: those run after the sample has ended.
         /// </summary>
         public static ISampleProcessor BuildProcessingPipeline(this IEnumerable<ISampleProcessor> processors)
         {
@@ -36,7 +37,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
             {
                 first.AppendProcessor(processor);
             }
-            return new SettledSampleFilter(first);
+            return first is SamplePostProcessor ? first : new SettledSampleFilter(first);
         }
 
         /// <summary>

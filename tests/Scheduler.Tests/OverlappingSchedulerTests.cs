@@ -116,8 +116,9 @@ namespace Telbezo.Palplus.Scheduler.Tests
         }
 
         /// <summary>
-        /// An injection planned for 1 s takes 3 s: it is reported as jittering, the jitter strategy moves the
-        /// job's later blocks, and the batch still finishes. ~12 s: the overrun and the wait follow each other.
+        /// An injection planned for 1 s takes 7 s: it is reported as jittering, the jitter strategy moves the
+        /// job's later blocks, the batch still finishes, and the stored timing takes the 7 s (only overruns of more
+        /// than 5 s are stored). ~16 s: the overrun and the wait follow each other.
         /// </summary>
         [Fact]
         public void OverrunningBlockIsReportedAndMovesTheLaterBlocks()
@@ -125,7 +126,7 @@ namespace Telbezo.Palplus.Scheduler.Tests
             using (var scheduler = new TestScheduler())
             {
                 var events = Record(scheduler);
-                var late = scheduler.CreateSamples(Overlappable.Replace("Inject Target=GC1", "Inject Target=GC1 Duration=3"), "J1");
+                var late = scheduler.CreateSamples(Overlappable.Replace("Inject Target=GC1", "Inject Target=GC1 Duration=7"), "J1");
                 var punctual = scheduler.CreateSamples(Overlappable, "J2");
                 WriteTiming(Store(scheduler), late[0], 1);
                 WriteTiming(Store(scheduler), punctual[0], 1);
@@ -141,6 +142,9 @@ namespace Telbezo.Palplus.Scheduler.Tests
                 scheduler.WaitForState("J2", SampleState.Finished, 30);
                 Assert.Equal(SampleState.Finished, scheduler.StatesOf("J1").Last());
                 TestScheduler.WaitUntil(() => Count(events, ScheduleRuntimeEvent.ExecutionStopped) == 1, 10);
+                var script = late[0].Script;
+                TestScheduler.WaitUntil(() => Store(scheduler).ReadTimingInformationData(script.MethodName, script.MethodHash)
+                                                              .ActionBlocks.Single(b => b.Type == ActionBlockType.Injection).Duration >= 7, 10);
             }
         }
 
