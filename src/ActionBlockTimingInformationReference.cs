@@ -199,6 +199,10 @@ namespace Telbezo.Palplus.Scheduler
             // Only the two ids are restored; the referenced block remains unset.
             ReferenceId = reader.ReadContentAsInt();
 
+            // The element is consumed, so the serializer goes on with the content that follows.
+            reader.MoveToElement();
+            reader.Skip();
+
 #pragma warning restore S1066
         }
 

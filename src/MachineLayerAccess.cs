@@ -197,6 +197,9 @@ namespace Telbezo.Palplus.Scheduler
         /// <param name="args">machine object changed event arguments</param>
         private void HandleMachineObjectChanged(object sender, MachineObjectEventArgs args)
         {
+            // The changed object is dropped from the cache, so the next lookup reads it anew.
+            machineObjectDataCache.Remove(args.ModifiedMachineObject.ObjectId);
+
             // Observers are called in registration order, and one that throws stops the rest.
             // Registering or unregistering from inside Update throws InvalidOperationException,
             // because the list is being enumerated.

@@ -392,6 +392,9 @@ namespace Telbezo.Palplus.Scheduler.Execution
                         batch.Executor = scheduleExecutor;
                         scheduleExecutor.BatchFinished += OnBatchFinished;
                         scheduleExecutor.JobFinished += OnJobFinished;
+                        // Subscribed before Run, so a timing run that ends before DoTimingRun
+                        // subscribes is still heard; a second call finds TimingRun reset.
+                        scheduleExecutor.TimingRunFinished += OnTimingRunFinished;
                         scheduleExecutor.Run(batch);
 
                         NotifyBatchRunning(batch);

@@ -71,10 +71,10 @@ namespace Telbezo.Palplus.Scheduler.Execution
 					{
 						var timeBetweenRobotActions = followingRobotAction.StartTime - antecedentRobotAction.EndTime;
 						// buffer time is the minimum time available between the robot actions
-						bufferTime = bufferTime > timeBetweenRobotActions ? timeBetweenRobotActions : bufferTime;
+						var waitBufferTime = bufferTime > timeBetweenRobotActions ? timeBetweenRobotActions : bufferTime;
 
 						// The buffer ends exactly where the following robot action starts.
-						var bufferStartTime = followingRobotAction.StartTime - bufferTime;
+						var bufferStartTime = followingRobotAction.StartTime - waitBufferTime;
 						job.ActionBlocks.Insert(
 							job.ActionBlocks.IndexOf(followingRobotAction),
 							new BufferActionBlock
@@ -82,7 +82,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
 								Id = -1,
 								AssignedResource = robotResource,
 								AssociatedJob = job,
-								Duration = bufferTime,
+								Duration = waitBufferTime,
 								StartTime = bufferStartTime,
 								State = ActionBlockState.Ordered
 							});

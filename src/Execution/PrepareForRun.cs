@@ -49,10 +49,8 @@ namespace Telbezo.Palplus.Scheduler.Execution
             // remove Landing-Blocks (no one controls the robot while a module is open).
             if (job.ActionBlocks.Count(ab => ab.Type == ActionBlockType.LandingActionBlock) == 1)
             {
-                // Runs only when exactly one landing block exists. It selects every block not
-                // assigned to the robot, not only the landing block. Each block must have an
-                // AssignedResource, or this throws.
-                List<ActionBlock> tmpList = job.ActionBlocks.Where(ab => ab.AssignedResource.ResourceType != ResourceType.Robot).ToList();
+                // Runs only when exactly one landing block exists, and takes out that block.
+                List<ActionBlock> tmpList = job.ActionBlocks.Where(ab => ab.Type == ActionBlockType.LandingActionBlock).ToList();
 
                 // Resources are released while the blocks are still part of the job, before they
                 // are dropped from the job and the JobList.

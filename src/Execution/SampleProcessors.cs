@@ -58,19 +58,18 @@ namespace Telbezo.Palplus.Scheduler.Execution
         /// </remarks>
         private void UpdateSampleTimingInfo(ISample sample)
         {
-            // This check runs outside the try block. In a complex tool-change scenario the stored
-            // timing is deleted instead of updated.
-            if (sample.Batch.ComplexToolChangeScenario)
-            {
-                logger.Info("Complex tool-change scenario encountered - timing-info will be discarded.");
-                TimingInformationStore.Instance.DeleteTimingInformation(sample.Script.MethodName, sample.Script.MethodHash);
-                return;
-            }
-
-            Job job = sample.Context.Environment.Job;
-
             try
             {
+                // In a complex tool-change scenario the stored timing is deleted instead of updated.
+                if (sample.Batch.ComplexToolChangeScenario)
+                {
+                    logger.Info("Complex tool-change scenario encountered - timing-info will be discarded.");
+                    TimingInformationStore.Instance.DeleteTimingInformation(sample.Script.MethodName, sample.Script.MethodHash);
+                    return;
+                }
+
+                Job job = sample.Context.Environment.Job;
+
                 //Read header of timing-info
                 ISampleTimingInformationEx sampleTimingInformation;
                 ISampleMetaData sampleMetaData;
@@ -168,7 +167,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
                     // Example with 0..40 becoming 48: a block at 30 of length 20 moves to 36 and
                     // grows by 0.2 × 10, to 22.
                     var actionBlockStartsAfterJitBlockStart = actionBlock.StartTime - jitteringActionBlock.StartTime;
-                    var actionBlockStartsBeforeJitBlockEnds = Math.Abs(jitteringActionBlock.EndTime() - actionBlock.StartTime);
+                    var actionBlockStartsBeforeJitBlockEnds = Math.Min(actionBlock.Duration, Math.Abs(jitteringActionBlock.EndTime() - actionBlock.StartTime));
                     var shiftAb = Convert.ToInt32(factor * actionBlockStartsAfterJitBlockStart);
                     actionBlock.StartTime = jitteringActionBlock.StartTime + shiftAb;
                     actionBlock.Duration = actionBlock.Duration + Convert.ToInt32((factor - 1) * actionBlockStartsBeforeJitBlockEnds);

@@ -70,6 +70,9 @@ namespace Telbezo.Palplus.Scheduler.Execution
       IsRunning = true;
 
       currentBatch = batch;
+      // The jitter strategies work on the jobs of the batch, so each batch gets its own.
+      jitterTherapyWithBuffer = null;
+      jitterTherapyWithoutBuffer = null;
       currentBatch.ActivityScheduler = activityScheduler;
 
       RegisterSampleEvents(batch.Samples);
@@ -316,8 +319,8 @@ namespace Telbezo.Palplus.Scheduler.Execution
     {
       get
       {
-        // The strategy is chosen on every access from BufferTime. Each strategy is built once, on
-        // the Jobs of the batch current at that time, and then reused.
+        // The strategy is chosen on every access from BufferTime. Each strategy is built once per
+        // batch, on the Jobs of the batch run, and then reused.
         if (SchedulerSettings.Instance().ReadSettings().BufferTime > 0)
         {
           if (jitterTherapyWithBuffer == null)
@@ -735,8 +738,8 @@ namespace Telbezo.Palplus.Scheduler.Execution
           if (readySignalReceiver == null)
           {
             logger.Warn(string.Format("{0}.Ready not is not configured.", roleName));
-            // Leaves the loop, so later jobs are not examined and the signal stays unassigned.
-            break;
+            // Later jobs may belong to another chromatograph, so they are still examined.
+            continue;
           }
 
           // A ready signal is accepted only by a job whose Analyze block is running and whose
@@ -760,8 +763,8 @@ namespace Telbezo.Palplus.Scheduler.Execution
           if (injectSignalReceiver == null)
           {
             logger.Warn(string.Format("No matching {0}.Injected signal found for [{1}, {2}]", roleName, e.SignalEvent.ObjectId, e.SignalEvent.Timestamp));
-            // Here too the loop ends for all remaining jobs.
-            break;
+            // Here too the remaining jobs are still examined.
+            continue;
           }
 
           // A sample takes only one inject signal. The block types are tried in the order

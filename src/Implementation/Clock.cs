@@ -24,10 +24,9 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         private readonly Logger logger = LogManager.GetLogger(typeof(Clock).FullName);
 
         /// <summary>
-        /// Static, so one lock is shared by every non-reentrant Clock. A tick of one clock is
-        /// skipped while any other clock's Tick handler is still running.
+        /// One lock per clock: a tick is skipped while this clock's Tick handler is still running.
         /// </summary>
-        private static readonly object lockObject = new object();
+        private readonly object lockObject = new object();
 
 
         /// <summary>

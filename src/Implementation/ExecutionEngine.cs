@@ -29,7 +29,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         /// Only the callback that raises this to exactly 1 does any work. Overlapping callbacks
         /// just log and return.
         /// </summary>
-        private volatile ushort reentrancyLevel;       
+        private int reentrancyLevel;       
 
         private readonly object syncObject = new object();
         
@@ -155,14 +155,14 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         private void OnOneSecondElapsed(object sender)
         {
             // This callback does not take syncObject, so it can run alongside Start, Stop or
-            // Pause.
-            reentrancyLevel++;
+            // Pause. The level is counted atomically, so only one callback at a time sees 1.
+            int level = Interlocked.Increment(ref reentrancyLevel);
 
             try
             {
                 // immediate実験中にスケジュールをユーザ修正したとき
                 // 再入ガード
-                if (reentrancyLevel == 1)
+                if (level == 1)
                 {
                     // elapsed time を計測開始してからの経過時間にする。
                     // また経過秒に対応した tickCount を追加 (tickCountの累積計算をなくす)
@@ -240,7 +240,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                         }
                         else if (actionBlock.State == ActionBlockState.Finished)
                         {
-                            logger.Trace(string.Format("Finished {0} TickCount={1}  ActionBlocks.Count={2}, TimeStamp={2}",
+                            logger.Trace(string.Format("Finished {0} TickCount={1}  ActionBlocks.Count={2}, TimeStamp={3}",
                                 actionBlock.ToLogString(), tickCount, scheduledActionBlocks.Count, timestamp.ToLongTimeString()));
                             this.scheduledActionBlocks.Remove(actionBlock);
                             this.NotifyActionBlockFinished(actionBlock, timestamp);
@@ -282,10 +282,11 @@ namespace Telbezo.Palplus.Scheduler.Implementation
             catch (Exception exception)
             {
                 logger.ErrorException("Unexpected exception caught in 'OnOneSecondElapsed(...)'", exception);
+                this.NotifyErrorOccured();
             }
             finally
             {
-                reentrancyLevel--;
+                Interlocked.Decrement(ref reentrancyLevel);
             }
         }
 

@@ -38,9 +38,9 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         /// </summary>
         public bool DoFakeInjectionAtAppropriateTime(ISampleContext sampleContext)
         {
-            // Returns true after injecting in three cases: there is no job, there is no Injection
-            // block, or the last Injection block has finished. An Injection block that is still
-            // pending or running returns false and nothing is injected.
+            // Returns true after injecting when there is no job, no Injection block, or a started
+            // job whose last Injection block has not finished. A job not yet started, or one whose
+            // Injection block has finished, returns false and nothing is injected.
             if (sampleContext.Environment.Job == null)
             {
                 DoFakeInjection(sampleContext);
@@ -59,12 +59,16 @@ namespace Telbezo.Palplus.Scheduler.Implementation
             // Injection済み
             if (actionBlock.IsFinished)
             {
-                DoFakeInjection(sampleContext);
-                return true;
+                return false;
             }
             // シークエンス未開始の場合： 失敗する可能性があるので行わない
+            if (sampleContext.Environment.Job.ActionBlocks.All(ab => ab.State == ActionBlockState.NotYetStarted))
+            {
+                return false;
+            }
             // Injectionセグメント終了前
-            return false;
+            DoFakeInjection(sampleContext);
+            return true;
         }
 
         /// <summary>

@@ -364,9 +364,9 @@ namespace Telbezo.Palplus.Scheduler.Implementation
 
                 // Verify whether jitter was caused by first AB of the nextjob even being simulated ahead of job, 
                 // by accident due to how the list is iterated.
-                if (currentJobIndex > 0 && currentJobIndex < sampleList.Count)
+                if (currentJobIndex > 0 && currentJobIndex + 1 < sampleList.Count)
                 {
-                    Job nextJob = sampleList.ElementAt(currentJobIndex);
+                    Job nextJob = sampleList.ElementAt(currentJobIndex + 1);
 
                     if (jitteringActionBlock.AssociatedJob.StartTime + jitteringActionBlock.EndTime > nextJob.StartTime)
                     {

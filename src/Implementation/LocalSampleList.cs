@@ -189,13 +189,19 @@ namespace Telbezo.Palplus.Scheduler.Implementation
             }
 
             // Single slot: a new running sample replaces the previous one, so RunningSampleCount
-            // is only ever 0 or 1.
-            this.runningSample = sample;
+            // is only ever 0 or 1. Written under the lock that IsSampleUnique reads it under.
+            lock (this.syncObject)
+            {
+                this.runningSample = sample;
+            }
         }
 
         public void RemoveRunningSample()
         {
-            this.runningSample = null;
+            lock (this.syncObject)
+            {
+                this.runningSample = null;
+            }
         }
 
         public int RunningSampleCount

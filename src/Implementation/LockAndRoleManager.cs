@@ -93,7 +93,13 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                 cdsDescription = "Unknown";
             }
 
-            var lockResult = this.LockInternal(clientId, cdsDescription, out lockingStateHasChanged);
+            // The checks and the add are taken together, so two clients cannot both pass the
+            // checks before either is added.
+            bool lockResult;
+            lock (this.syncObject)
+            {
+                lockResult = this.LockInternal(clientId, cdsDescription, out lockingStateHasChanged);
+            }
 
             this.ReportAllStoredClients();
 
@@ -302,13 +308,11 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                     {
                         logger.Debug("New Client's connection has timed out earlier");
                         // Lock re-enters syncObject on this thread, which the re-entrant Monitor
-                        // allows. The timed-out entry is kept when CanLock refuses, so a later
-                        // initialization retries. Once Lock is called, the entry is removed
-                        // whatever Lock returns.
-                        if (this.CanLock(clientTimedout.ClientId))
+                        // allows. The timed-out entry is kept when CanLock or Lock refuses, so a
+                        // later initialization retries.
+                        bool dummy;
+                        if (this.CanLock(clientTimedout.ClientId) && this.Lock(clientTimedout.ClientId, clientTimedout.Description, out dummy))
                         {
-                            bool dummy;
-                            this.Lock(clientTimedout.ClientId, clientTimedout.Description, out dummy);
                             this.timedOutClients.Remove(clientTimedout);
                             logger.Debug("New Client's Lock restored");
                         }
@@ -357,9 +361,8 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         {
             lock (this.syncObject)
             {
-                // Select is lazy, so the result reads the lock list when it is enumerated, not a
-                // copy taken under this lock.
-                return this.clientsWithLock.Select(clientWithLock => clientWithLock.Description);
+                // A copy taken under this lock, so later locks and unlocks do not reach it.
+                return this.clientsWithLock.Select(clientWithLock => clientWithLock.Description).ToList();
             }
         }
 
@@ -367,7 +370,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         {
             lock (this.syncObject)
             {
-                return this.clientsWithLock.Select(clientWithLock => clientWithLock.ClientId);
+                return this.clientsWithLock.Select(clientWithLock => clientWithLock.ClientId).ToList();
             }
         }
 

@@ -449,6 +449,8 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                 if (disposing)
                 {
                     this.isShutDownRequested = true;
+                    // Wakes an idle worker, so it finds the flag and leaves DoWork at once.
+                    this.moreSamplesAvailable.Set();
                     // The worker gets 5000 ms to leave DoWork. After that it is left to end by
                     // itself: it is a background thread and leaves DoWork once its current sample ends.
                     if (!this.worker.Join(5000))

@@ -99,7 +99,8 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         {
             lock (this.syncObject)
             {
-                return this.sampleListQueue;
+                // A copy, so callers may enumerate it while samples are added or dequeued.
+                return this.sampleListQueue.ToList();
             }
         }
 

@@ -36,10 +36,9 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         /// <param name="sampleStateChangedEvent">The SampleStateChangedEventArgs to add.</param>
         public void Add(SampleStateChangedEventArgs sampleStateChangedEvent)
         {
-            // The check runs before adding and uses >, so the list can hold
-            // maxNumberOfStoredEvents + 1 items. With a maximum of 3, the fourth add sees Count 3
-            // and appends; each later add first drops the oldest, so the count stays at 4.
-            if (this.events.Count > this.maxNumberOfStoredEvents)
+            // The check runs before adding, so the list holds at most maxNumberOfStoredEvents
+            // items. With a maximum of 3, the fourth add first drops the oldest.
+            if (this.events.Count >= this.maxNumberOfStoredEvents)
             {
                 this.events.RemoveAt(0);
             }

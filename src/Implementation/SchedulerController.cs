@@ -179,6 +179,9 @@ namespace Telbezo.Palplus.Scheduler.Implementation
 
                     if(this.machineLocalService != null)
                         this.machineLocalService.ClientStateChanged -= HandleClientStateChanged;
+
+                    if(this.machineStatusService != null)
+                        this.machineStatusService.NotificationReceived -= this.OnNewNotificationReceived;
                 }
 
                 this.disposed = true;
@@ -1330,10 +1333,12 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                 if(this.State != ServiceState.Stopped)
                     return;
 
-                // A restart after Stop hears client sessions again and is disposed by the next Stop.
+                // A restart after Stop hears client sessions and notifications again and is
+                // disposed by the next Stop.
                 if (this.disposed)
                 {
                     this.machineLocalService.ClientStateChanged += this.HandleClientStateChanged;
+                    this.machineStatusService.NotificationReceived += this.OnNewNotificationReceived;
                     this.disposed = false;
                 }
 
@@ -1359,7 +1364,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                 this.batchProcessor.BatchFinished += OnBatchFinished;
 
                 this.State = ServiceState.Running;
-                numberOfActiveSchedulers++;
+                Interlocked.Increment(ref numberOfActiveSchedulers);
             }
 
             ScriptFactory.LoadGrammar();
@@ -1398,7 +1403,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
 
             // After this, the disposed flag is set and ClientStateChanged is no longer handled.
             this.Dispose();
-            numberOfActiveSchedulers--;
+            Interlocked.Decrement(ref numberOfActiveSchedulers);
         }
 
         /// <summary>

@@ -320,7 +320,7 @@ namespace Telbezo.Palplus.Scheduler.Tests
         }
 
         [Fact]
-        public void FakeInjectionAtAppropriateTimeOnlyWithoutAPendingInjectionBlock()
+        public void FakeInjectionAtAppropriateTimeOnlyOnceStartedAndBeforeTheInjectionEnds()
         {
             using (var scheduler = new TestScheduler())
             {
@@ -331,16 +331,20 @@ namespace Telbezo.Palplus.Scheduler.Tests
                 Assert.True(fakeInjection.DoFakeInjectionAtAppropriateTime(context));
 
                 var job = new Job(context.Sample);
+                var handlingBlock = new RobotActionBlock(ActionBlockType.SampleHandling);
                 var injectionBlock = new RobotActionBlock(ActionBlockType.Injection);
-                job.ActionBlocks.Add(new RobotActionBlock(ActionBlockType.SampleHandling));
+                job.ActionBlocks.Add(handlingBlock);
                 context.Environment.Job = job;
                 Assert.True(fakeInjection.DoFakeInjectionAtAppropriateTime(context));
 
                 job.ActionBlocks.Add(injectionBlock);
                 Assert.False(fakeInjection.DoFakeInjectionAtAppropriateTime(context));
 
-                injectionBlock.Finish();
+                handlingBlock.Finish();
                 Assert.True(fakeInjection.DoFakeInjectionAtAppropriateTime(context));
+
+                injectionBlock.Finish();
+                Assert.False(fakeInjection.DoFakeInjectionAtAppropriateTime(context));
                 Assert.Equal(3, Count(scheduler, "FakeInjection"));
             }
         }

@@ -59,7 +59,9 @@ namespace Telbezo.Palplus.Scheduler.Tests
                 Assert.Equal(1, LockingNotifications(scheduler));
                 Assert.Equal(0, admin.GetNumberOfQueuedSamples(scheduler.ClientId));
 
+                var connectedBefore = admin.GetConnectedCds();
                 admin.Unlock(scheduler.ClientId);
+                Assert.Equal(new[] { "Test CDS" }, connectedBefore);
                 Assert.Empty(admin.GetConnectedCds());
                 Assert.Equal(2, LockingNotifications(scheduler));
                 admin.Unlock(scheduler.ClientId);

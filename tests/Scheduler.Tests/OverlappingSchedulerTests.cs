@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Telbezo.Palplus.Base.Exceptions;
 using Telbezo.Palplus.SampleLibrary;
 using Telbezo.Palplus.SampleLibrary.TimingInformation;
 using Telbezo.Palplus.Scheduler.DtoImplementation;
+using Telbezo.Palplus.Scheduler.Implementation;
 using Telbezo.Palplus.Scheduler.Local;
+using System.Xml.Serialization;
 using Xunit;
 
 namespace Telbezo.Palplus.Scheduler.Tests
@@ -259,12 +262,52 @@ namespace Telbezo.Palplus.Scheduler.Tests
                 Assert.Equal(overlappable ? ResourceType.Main : ResourceType.Robot, blocks[2].AssignedResourceType);
                 Assert.Equal(overlappable ? 1 : 0, blocks[2].AssignedResourceIndex);
                 Assert.Contains(plan.AllocatedResources, r => r.Identifier == "Agitator" && r.PositionCount == 4);
+                var references = blocks.Cast<ActionBlockTimingInformationReference>().ToList();
+                var serializer = new XmlSerializer(typeof(List<ActionBlockTimingInformationReference>));
+                var xml = new StringWriter();
+                serializer.Serialize(xml, references);
+                var read = (List<ActionBlockTimingInformationReference>)serializer.Deserialize(new StringReader(xml.ToString()));
+                Assert.Equal(references.Select(r => r.ReferenceId), read.Select(r => r.ReferenceId));
                 Assert.Empty(scheduler.Machine.ExecutedActivities);
                 Assert.Equal(0, store.GetNumberOfStoredTimingInfos());
 
                 var unlocked = scheduler.CreateSamples(script, "P3");
                 scheduler.Administration.Unlock(scheduler.ClientId);
                 Assert.ThrowsAny<PalException>(() => scheduler.Administration.CalculateSchedule(scheduler.ClientId, unlocked));
+            }
+        }
+
+        /// <summary>
+        /// The preview with a buffer time: each wait between robot actions gets a buffer of at most its gap, and a
+        /// single landing block is taken out of the plan while the other blocks stay.
+        /// </summary>
+        [Fact]
+        public void SchedulePreviewBuffersEachWaitAndTakesOutOnlyTheLandingBlock()
+        {
+            var settings = SchedulerSettings.Instance();
+            var buffered = settings.ReadSettings();
+            buffered.BufferTime = 2;
+            settings.WriteSettings(buffered);
+            try
+            {
+                using (var scheduler = new TestScheduler())
+                {
+                    var updates = 0;
+                    scheduler.Administration.ScheduleUpdated += (s, e) => updates++;
+                    var script = Overlappable.Replace("wait 3\n", "wait 3\nblock LandingActionBlock Robot\nMove Target=TrayHolder\n")
+                                             .Replace("block Injection Robot\n", "wait 1\nblock Injection Robot\n");
+                    scheduler.Administration.CalculateSchedule(scheduler.ClientId, scheduler.CreateSamples(script, "L1"));
+                    TestScheduler.WaitUntil(() => updates > 0, 10);
+
+                    var blocks = scheduler.Administration.ReadEntireSchedule().SampleTimings.Single().ActionBlocks.ToList();
+                    Assert.Equal(new[] { ActionBlockType.SampleHandling, ActionBlockType.Wait, ActionBlockType.Buffer, ActionBlockType.Injection,
+                                         ActionBlockType.Wait, ActionBlockType.Buffer, ActionBlockType.Wash }, blocks.Select(b => b.Type));
+                    Assert.Equal(new[] { 1, 2 }, blocks.Where(b => b.Type == ActionBlockType.Buffer).Select(b => b.Duration));
+                }
+            }
+            finally
+            {
+                settings.WriteSettings(new PersistentSchedulerSettings());
             }
         }
 

@@ -19,15 +19,22 @@ namespace Telbezo.Palplus.Scheduler.Tests
                 Assert.Equal(ServiceState.Running, scheduler.Host.Scheduler.State);
                 Assert.Equal(0, scheduler.Administration.GetTotalNumberOfQueuedSamples());
 
+                var aborts = 0;
+                scheduler.Administration.SequenceAborted += (s, e) => aborts++;
                 scheduler.Host.Scheduler.Stop();
+                scheduler.Machine.RaiseTerminalNotification();
 
+                Assert.Equal(0, aborts);
                 Assert.Equal(ServiceState.Stopped, scheduler.Host.Scheduler.State);
                 var refused = Assert.ThrowsAny<PalException>(() => scheduler.Administration.GetTotalNumberOfQueuedSamples());
                 Assert.Contains("Scheduler Service not started", refused.Message);
             }
         }
 
-        /// <summary>A restarted scheduler hears client sessions again: one opened afterwards locks, runs and loses its lock on time-out.</summary>
+        /// <summary>
+        /// A restarted scheduler hears client sessions again (one opened afterwards locks, runs and loses its lock on
+        /// time-out) and the terminal's stop.
+        /// </summary>
         [Fact]
         public void RestartedSchedulerHearsClientSessionsOpenedAfterwards()
         {
@@ -43,6 +50,11 @@ namespace Telbezo.Palplus.Scheduler.Tests
                 scheduler.WaitForState("R1", SampleState.Finished);
                 scheduler.Machine.TimeOutClientSession(clientId);
                 Assert.Empty(scheduler.Administration.GetConnectedCds());
+
+                var aborts = 0;
+                scheduler.Administration.SequenceAborted += (s, e) => aborts++;
+                scheduler.Machine.RaiseTerminalNotification();
+                Assert.Equal(1, aborts);
             }
         }
 

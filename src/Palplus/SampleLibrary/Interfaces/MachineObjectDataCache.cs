@@ -61,6 +61,15 @@ namespace Telbezo.Palplus.SampleLibrary
             }
         }
 
+        /// <summary>Removes the entry of that id, if there is one.</summary>
+        public void Remove(Guid objectId)
+        {
+            lock (this.syncObject)
+            {
+                this.cache.Remove(objectId);
+            }
+        }
+
         /// <summary>Removes all entries.</summary>
         public void Clear()
         {
