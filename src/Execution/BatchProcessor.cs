@@ -392,8 +392,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
                         batch.Executor = scheduleExecutor;
                         scheduleExecutor.BatchFinished += OnBatchFinished;
                         scheduleExecutor.JobFinished += OnJobFinished;
-                        // Subscribed before Run, so a timing run that ends before DoTimingRun
-                        // subscribes is still heard; a second call finds TimingRun reset.
+                        // Subscribed before Run, so a timing run that ends at once is still heard.
                         scheduleExecutor.TimingRunFinished += OnTimingRunFinished;
                         scheduleExecutor.Run(batch);
 
@@ -460,19 +459,12 @@ namespace Telbezo.Palplus.Scheduler.Execution
                 var scheduleExecutor = batch.Executor as ScheduleExecutor;
                 if (scheduleExecutor != null)
                 {
-                    scheduleExecutor.TimingRunFinished += OnTimingRunFinished;
-                    try
-                    {
-                        WaitUntilTimingRunFinished();
-                        // After the timing run, the measured sample and its job are taken out of
-                        // the batch so they are not scheduled again.
-                        batch.Samples.Remove(sample);
-                        batch.Jobs.Remove(sample.Context.Environment.Job);
-                    }
-                    finally
-                    {
-                        scheduleExecutor.TimingRunFinished -= OnTimingRunFinished;
-                    }
+                    // RunBatch subscribed OnTimingRunFinished before the executor ran.
+                    WaitUntilTimingRunFinished();
+                    // After the timing run, the measured sample and its job are taken out of
+                    // the batch so they are not scheduled again.
+                    batch.Samples.Remove(sample);
+                    batch.Jobs.Remove(sample.Context.Environment.Job);
                 }
                 else
                 {
