@@ -355,9 +355,9 @@ namespace Telbezo.Palplus.Scheduler.Execution
             {
                 RequestAbortSamples(currentBatch.SamplesWaitingForTimingRun);
             }
-            var batchesWithoutClient = new List<Batch>();
-            batchesWithoutClient.AddRange(batchQueue.FindAll(batch => batch.ClientId == clientId));
-            AbortBatches(batchesWithoutClient);
+            var batches = new List<Batch>();
+            batches.AddRange(batchQueue.FindAll(batch => batch.ClientId == clientId));
+            AbortBatches(batches);
         }
         #endregion Clearing
 
@@ -861,26 +861,26 @@ namespace Telbezo.Palplus.Scheduler.Execution
         private bool ProcessSampleBatch(Batch batch, IEnumerable<ISampleProcessor> sampleProcessors)
         {
             var result = true;
-            foreach (ISampleProcessor nonScheduledProcessor in sampleProcessors)
+            foreach (ISampleProcessor processor in sampleProcessors)
             {
                 var stopwatch = Stopwatch.StartNew();
                 try
                 {
-                    if (!nonScheduledProcessor.ProcessBatch(batch))
+                    if (!processor.ProcessBatch(batch))
                     {
                         result = false;
                         stopwatch.Stop();
-                        logger.Info(String.Format("{1}: Batch.{0} processing failed.", batch.BatchId, nonScheduledProcessor.GetType().Name));
+                        logger.Info(String.Format("{1}: Batch.{0} processing failed.", batch.BatchId, processor.GetType().Name));
                     }
                     stopwatch.Stop();
                     logger.Info(String.Format("{1}: Batch.{0} processed successfully in {2} ms.",
                                               batch.BatchId,
-                                              nonScheduledProcessor.GetType().Name,
+                                              processor.GetType().Name,
                                               stopwatch.ElapsedMilliseconds));
                 }
                 catch (PalException exception)
                 {
-                    string reason = string.Format("{1}: Batch.{0} processing failed. {2}", batch.BatchId, nonScheduledProcessor.GetType().Name, exception.Message);
+                    string reason = string.Format("{1}: Batch.{0} processing failed. {2}", batch.BatchId, processor.GetType().Name, exception.Message);
                     logger.ErrorException(reason, exception);
                 }
             }

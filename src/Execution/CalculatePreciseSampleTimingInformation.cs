@@ -46,14 +46,14 @@ namespace Telbezo.Palplus.Scheduler.Execution
                 }
 
                 // Determine whether a complex (the same tool requested multiple times during a batch) tool-change scenario has to be expected or not
-                var instructionList = new List<ISchedulingInstruction>();
-                instructionList.AddRange(instructions.Where(instruction => instruction.Name == "ChangeTool"));
+                var changeToolInstructions = new List<ISchedulingInstruction>();
+                changeToolInstructions.AddRange(instructions.Where(instruction => instruction.Name == "ChangeTool"));
                 var nonDispensableInstructionCount = 0;
                 var prevRequestedTool = string.Empty;
                 // A tool change is dispensable when it requests the same tool as the ChangeTool
                 // just before it in batch order. Only back-to-back repeats count: A, A, B, A marks
                 // only the second A and counts 3.
-                foreach (IChangeToolInstruction ctInstruction in instructionList)
+                foreach (IChangeToolInstruction ctInstruction in changeToolInstructions)
                 {
                     if (prevRequestedTool == ctInstruction.RequestedTool)
                     {
@@ -70,7 +70,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
                 // not complex; A, B counts 2 and is.
                 batch.ComplexToolChangeScenario = (nonDispensableInstructionCount > 1);
 
-                var allInstructions = new List<ISchedulingInstruction>();
+                var washInstructions = new List<ISchedulingInstruction>();
                 var instructionListWithChangeLiquid = new List<ISchedulingInstruction>();
                 // This must run after the tool-change marking, so dispensable ChangeTool entries
                 // are already filtered out here.
@@ -79,23 +79,23 @@ namespace Telbezo.Palplus.Scheduler.Execution
                                                                                             (instruction.Name == "ChangeTool" &&
                                                                                              !instruction.IsDispensable)));
 
-                allInstructions.AddRange(instructions.Where(instruction => instruction.Name == "WashIsRequired"));
+                washInstructions.AddRange(instructions.Where(instruction => instruction.Name == "WashIsRequired"));
                 // A wash is dispensable when the ChangeLiquid found before it and the one found
                 // after it name the same liquid and no kept ChangeTool lies between them. CL(x),
                 // Wash, CL(x) drops the wash; CL(x), CT, Wash, CL(x) keeps it.
-                foreach (var sep in allInstructions)
+                foreach (var wash in washInstructions)
                 {
-                    var prevIsCl = instructionListWithChangeLiquid.FindFirstBefore(instruction => instruction.Name == "ChangeLiquid", sep) as IChangeLiquidInstruction;
-                    var nextIsCl = instructionListWithChangeLiquid.FindFirstAfter(instruction => instruction.Name == "ChangeLiquid", sep) as IChangeLiquidInstruction;
-                    if (prevIsCl != null && nextIsCl != null && prevIsCl.LiquidName == nextIsCl.LiquidName)
+                    var prevCl = instructionListWithChangeLiquid.FindFirstBefore(instruction => instruction.Name == "ChangeLiquid", wash) as IChangeLiquidInstruction;
+                    var nextCl = instructionListWithChangeLiquid.FindFirstAfter(instruction => instruction.Name == "ChangeLiquid", wash) as IChangeLiquidInstruction;
+                    if (prevCl != null && nextCl != null && prevCl.LiquidName == nextCl.LiquidName)
                     {
-                        var prevClIndex = instructionListWithChangeLiquid.IndexOf(prevIsCl as ISchedulingInstruction);
-                        var nextClIndex = instructionListWithChangeLiquid.IndexOf(nextIsCl as ISchedulingInstruction);
+                        var prevClIndex = instructionListWithChangeLiquid.IndexOf(prevCl);
+                        var nextClIndex = instructionListWithChangeLiquid.IndexOf(nextCl);
                         // The searched range starts at the earlier ChangeLiquid and covers
                         // nextClIndex - prevClIndex entries, ending just before the later one.
                         if (instructionListWithChangeLiquid.FindIndex(prevClIndex, nextClIndex - prevClIndex, instruction => instruction.Name == "ChangeTool") == - 1)
                         {
-                            sep.IsDispensable = true;
+                            wash.IsDispensable = true;
                         }
                     }
                 }
@@ -103,7 +103,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
 
                 var jobList = jobs.ToList();
 
-                var list = jobs.ActionBlocks.ToList();
+                var allActionBlocks = jobs.ActionBlocks.ToList();
 
                 foreach (Job job in jobList)
                 {
@@ -115,12 +115,11 @@ namespace Telbezo.Palplus.Scheduler.Execution
                     if (aboveInList != null && JobList.AreNested(aboveInList, job))
                     {
                         var firstActionBlock = job.ActionBlocks.First();
-                        var indexOfFirstAb = list.IndexOf(firstActionBlock);
-                        var pivotIndex = list.FindLastIndex(indexOfFirstAb - 1, ab => ab.AssignedResource.ResourceType == ResourceType.Main && ab.Type != ActionBlockType.Wait);
+                        var indexOfFirstAb = allActionBlocks.IndexOf(firstActionBlock);
+                        var pivotIndex = allActionBlocks.FindLastIndex(indexOfFirstAb - 1, ab => ab.AssignedResource.ResourceType == ResourceType.Main && ab.Type != ActionBlockType.Wait);
                         if (pivotIndex >= 0)
                         {
-                            var pivot = list[pivotIndex];
-                            job.PivotActionBlock = pivot;
+                            job.PivotActionBlock = allActionBlocks[pivotIndex];
                         }
                     }
 

@@ -50,14 +50,14 @@ namespace Telbezo.Palplus.Scheduler.Execution
             if (job.ActionBlocks.Count(ab => ab.Type == ActionBlockType.LandingActionBlock) == 1)
             {
                 // Runs only when exactly one landing block exists, and takes out that block.
-                List<ActionBlock> tmpList = job.ActionBlocks.Where(ab => ab.Type == ActionBlockType.LandingActionBlock).ToList();
+                List<ActionBlock> landingBlocks = job.ActionBlocks.Where(ab => ab.Type == ActionBlockType.LandingActionBlock).ToList();
 
                 // Resources are released while the blocks are still part of the job, before they
                 // are dropped from the job and the JobList.
-                tmpList.ForEach(ab => ab.DeallocateResource());
-                tmpList.ForEach(ab => job.ActionBlocks.Remove(ab));
+                landingBlocks.ForEach(ab => ab.DeallocateResource());
+                landingBlocks.ForEach(ab => job.ActionBlocks.Remove(ab));
                 // This is a hack because the JobList is not up-to-date (the landing blocks need to be removed while they're still in the main JobList - and removing them from the Job does not remove them from the JobList)
-                tmpList.ForEach(ab => jobs.ActionBlocks.Remove(ab));
+                landingBlocks.ForEach(ab => jobs.ActionBlocks.Remove(ab));
             }
 
             // the following is a tricky part:

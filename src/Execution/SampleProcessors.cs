@@ -75,9 +75,9 @@ namespace Telbezo.Palplus.Scheduler.Execution
                 ISampleMetaData sampleMetaData;
                 TimingInformationStore.Instance.ReadTimingInformation(sample.Script.MethodName, sample.Script.MethodHash, out sampleTimingInformation, out sampleMetaData);
 
-                var element = sampleTimingInformation as SampleTimingInfoEntity;
+                var storedTimingInfo = sampleTimingInformation as SampleTimingInfoEntity;
 
-                if (element != null)
+                if (storedTimingInfo != null)
                 {
                     //Check whether an update of the timing-info is necessary
                     bool updated = false;
@@ -92,19 +92,19 @@ namespace Telbezo.Palplus.Scheduler.Execution
                         return;
                     }
 
-                    logger.Debug(string.Format("Estimated timing-info: {0}", element.ToLogString()));
+                    logger.Debug(string.Format("Estimated timing-info: {0}", storedTimingInfo.ToLogString()));
                     logger.Debug(string.Format("Real timing-info after run: {0}", job.ToLogString(true)));
 
                     foreach (ActionBlock currentActionBlock in jobActionBlocks)
                     {
-                        double sum = (currentActionBlock.ExecutionStopTime.Subtract(currentActionBlock.ExecutionStartTime)).TotalSeconds;
+                        double measuredDuration = (currentActionBlock.ExecutionStopTime.Subtract(currentActionBlock.ExecutionStartTime)).TotalSeconds;
                         // Only deviations above 5 seconds are stored. A measured 47.2 rounds up to
                         // 48, which against 40 is an 8-second deviation and is stored. A measured
                         // 44.9 against 40 is exactly 5 and is not.
-                        if (Math.Abs(Math.Ceiling(sum) - currentActionBlock.ScheduledDuration()) > 5)
+                        if (Math.Abs(Math.Ceiling(measuredDuration) - currentActionBlock.ScheduledDuration()) > 5)
                         {
                             var currentActionBlockId = currentActionBlock.Id;
-                            var correspondentAb = element.ActionBlocks.FirstOrDefault(ab => ab.Id == ((currentActionBlockId - firstBlockIndex) + 1));
+                            var correspondentAb = storedTimingInfo.ActionBlocks.FirstOrDefault(ab => ab.Id == ((currentActionBlockId - firstBlockIndex) + 1));
 
                             // Nothing is written to the store in this case, including earlier
                             // rearrangements of this run.
@@ -115,9 +115,9 @@ namespace Telbezo.Palplus.Scheduler.Execution
                                 return;
                             }
 
-                            // Each rearrangement works on the element as already changed by
+                            // Each rearrangement works on the stored timing info as already changed by
                             // earlier blocks in this loop.
-                            RearrangeActionBlocks(element, correspondentAb, sum);
+                            RearrangeActionBlocks(storedTimingInfo, correspondentAb, measuredDuration);
                             updated = true;
                             logger.Debug(string.Format("Updated actionblock timing info of {0}", currentActionBlock.ToLogString()));
                         }
@@ -126,12 +126,12 @@ namespace Telbezo.Palplus.Scheduler.Execution
                     if (updated)
                     {
                         //Update the "source" property in the header of the timing-info
-                        element.Source = TimingInfoSource.Run;
+                        storedTimingInfo.Source = TimingInfoSource.Run;
 
                         // update timing-info store
-                        logger.Info(string.Format("Updating sample timing info of method {0}: {1}", sample.Script.MethodName, element.ToLogString()));
-                        TimingInformationStore.Instance.UpdateTimingInformation(sample.Script.MethodName, sample.Script.MethodHash, element);
-                        logger.Trace(string.Format("Updated timing info of method {0}:\r\n{1}", sample.Script.MethodName, element.ToLogString()));
+                        logger.Info(string.Format("Updating sample timing info of method {0}: {1}", sample.Script.MethodName, storedTimingInfo.ToLogString()));
+                        TimingInformationStore.Instance.UpdateTimingInformation(sample.Script.MethodName, sample.Script.MethodHash, storedTimingInfo);
+                        logger.Trace(string.Format("Updated timing info of method {0}:\r\n{1}", sample.Script.MethodName, storedTimingInfo.ToLogString()));
                     }
                 }
 
@@ -158,8 +158,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
                 // action blocks start after the jittering action block and need to be shifted by the offset
                 if (actionBlock.StartTime >= jitteringActionBlock.EndTime())
                 {
-                    var startTime = actionBlock.StartTime + Convert.ToInt32(totalOffset);
-                    actionBlock.StartTime = startTime;
+                    actionBlock.StartTime = actionBlock.StartTime + Convert.ToInt32(totalOffset);
                 }
                 // action block start and end within the jittering action block, so the start time and duration needs to be set accordingly
                 else if (actionBlock.StartTime > jitteringActionBlock.StartTime && actionBlock.StartTime < jitteringActionBlock.EndTime())
@@ -175,8 +174,7 @@ namespace Telbezo.Palplus.Scheduler.Execution
                 // action block cover the jittering action block
                 else if (jitteringActionBlock.StartTime >= actionBlock.StartTime && jitteringActionBlock.EndTime() < actionBlock.EndTime())
                 {
-                    var duration = actionBlock.Duration + Convert.ToInt32(totalOffset);
-                    actionBlock.Duration = duration;
+                    actionBlock.Duration = actionBlock.Duration + Convert.ToInt32(totalOffset);
                 }
                 // jittering action block and action block overlap
                 else if (jitteringActionBlock.StartTime < actionBlock.EndTime() && jitteringActionBlock.EndTime() >= actionBlock.EndTime())

@@ -667,10 +667,10 @@ namespace Telbezo.Palplus.Scheduler.Execution
         {
           // IndexOf returns -1 when the job is missing, so the index is 0 and the next check skips
           // it. Otherwise it points at the following job.
-          int currentJobIndex = batch.Jobs.IndexOf(currentJob) + 1;
-          if (currentJobIndex > 0 && currentJobIndex < batch.Jobs.Count)
+          int nextJobIndex = batch.Jobs.IndexOf(currentJob) + 1;
+          if (nextJobIndex > 0 && nextJobIndex < batch.Jobs.Count)
           {
-            Job nextJob = batch.Jobs.ElementAt(currentJobIndex);
+            Job nextJob = batch.Jobs.ElementAt(nextJobIndex);
             var elapsedTime =    ((DateTime.Now).ToUniversalTime() - (executionEngine.StartTime).ToUniversalTime()).TotalSeconds;
             int numberOfRunningJobs = batch.Jobs.Match(job => job.AssociatedSample.State == SampleState.Running);
             
