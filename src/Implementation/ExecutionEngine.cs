@@ -128,10 +128,10 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                 {
                     DateTime timestamp = DateTime.Now;
                     this.isRunning = false;
-                    // -1 is Timeout.Infinite. startTime is not shifted, so the paused time counts
+                    // startTime is not shifted, so the paused time counts
                     // toward ElapsedTime. On Restart, every block that fell due during the pause
                     // starts on the same tick.
-                    oneSecondTimer.Change(-1, -1);
+                    oneSecondTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     logger.Info(string.Format("Execution Engine paused at {0}.", timestamp.ToLongTimeString()));
                 }
             }

@@ -81,7 +81,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
             }
             else
             {
-                Stopwatch sw2 = Stopwatch.StartNew();
+                Stopwatch sw = Stopwatch.StartNew();
                 // Jobs with exactly one GrabLid block are never preponed; this return also skips
                 // the timing log.
                 if (jitteringActionBlock.AssociatedJob.ActionBlocks.Count(ab => ab.Type == ActionBlockType.GrabLid) == 1)
@@ -90,9 +90,9 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                 }
 
                 PreponeSchedule(jitteringActionBlock, elapsedTime);
-                sw2.Stop();
-                logger.Debug(string.Format("PreponeSchedule took {0} ms.", sw2.ElapsedMilliseconds));
-                Base.PerformanceLogger.LogTimeSpan("Jitter.PreponeSchedule", "Sample.Id=" + jitteringActionBlock.AssociatedJob.AssociatedSample.SampleId, sw2.Elapsed);
+                sw.Stop();
+                logger.Debug(string.Format("PreponeSchedule took {0} ms.", sw.ElapsedMilliseconds));
+                Base.PerformanceLogger.LogTimeSpan("Jitter.PreponeSchedule", "Sample.Id=" + jitteringActionBlock.AssociatedJob.AssociatedSample.SampleId, sw.Elapsed);
             }
         }
 
@@ -201,10 +201,10 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                 {
                     var indexOfAb = finishedActionBlock.AssociatedJob.ActionBlocks.IndexOf(finishedActionBlock);
 
-                    var firstAb = finishedActionBlock.AssociatedJob.ActionBlocks.FirstOrDefault(ab => ab.Type == ActionBlockType.ReleaseLid);
-                    var indexOfLidreleased = finishedActionBlock.AssociatedJob.ActionBlocks.IndexOf(firstAb);
+                    var releaseLidAb = finishedActionBlock.AssociatedJob.ActionBlocks.FirstOrDefault(ab => ab.Type == ActionBlockType.ReleaseLid);
+                    var indexOfLidreleased = finishedActionBlock.AssociatedJob.ActionBlocks.IndexOf(releaseLidAb);
 
-                    bool abthIsInAnotherJob = false;
+                    bool isNestedWithSkippingJob = false;
                     // Looks for another skipping job nested with this one. The pair is ordered so
                     // the job earlier in the list is passed first to AreNested.
                     foreach (var job in this.sampleList.FindAll(job => job.AssociatedSample.State == SampleState.Skipping))
@@ -220,14 +220,14 @@ namespace Telbezo.Palplus.Scheduler.Implementation
 
                         if (JobList.AreNested(nearJob, orginJob))
                         {
-                            abthIsInAnotherJob = true;
+                            isNestedWithSkippingJob = true;
                             break;
                         }
                     }
 
                     // A robot block up to the lid release of a job nested with a skipping job must
                     // not pull the schedule forward.
-                    if ((indexOfAb <= indexOfLidreleased) && abthIsInAnotherJob)
+                    if ((indexOfAb <= indexOfLidreleased) && isNestedWithSkippingJob)
                     {
                         return;
                     }
@@ -278,13 +278,13 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                         return;
                     }
 
-                    var firstP_OR_SB_Job = GetFirstPendingJob();
-                    if (firstP_OR_SB_Job != null)
+                    var firstPendingJob = GetFirstPendingJob();
+                    if (firstPendingJob != null)
                     {
                         // Recomputed from the first pending job rather than the block's own gain:
                         // that job is moved to start now. Example: it starts at 300 with elapsed
                         // 280, so shift is 20. Only positive shifts are applied.
-                        shift = firstP_OR_SB_Job.StartTime - (int)elapsedTime.TotalSeconds;
+                        shift = firstPendingJob.StartTime - (int)elapsedTime.TotalSeconds;
                         if (shift > 0)
                         {
                             PreponePendingJobs(shift);
@@ -600,8 +600,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                     // subtract 5, start 15, duration 25, ending at 40 instead of 50.
                     int subtract = Convert.ToInt32(nedDurationInRange * (newDuration / finishedActionBlock.Duration));
                     ab.StartTime = finishedActionBlock.StartTime + Convert.ToInt32(Math.Round(newDuration)) - subtract;
-                    int changeDuration = ab.Duration - nedDurationInRange + subtract;
-                    ab.Duration = changeDuration;
+                    ab.Duration = ab.Duration - nedDurationInRange + subtract;
                 }
                 else if (
                     ab.StartTime <= finishedActionBlock.StartTime &&
@@ -610,15 +609,13 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                 {
                     int nedDurationInRange = ab.EndTime - finishedActionBlock.StartTime;
                     int subtract = Convert.ToInt32(nedDurationInRange * (newDuration / finishedActionBlock.Duration));
-                    int changeDuration = ab.Duration - nedDurationInRange + subtract;
-                    ab.Duration = changeDuration;
+                    ab.Duration = ab.Duration - nedDurationInRange + subtract;
                 }
                 else if (
                     ab.StartTime <= finishedActionBlock.StartTime &&
                     ab.EndTime >= finishedActionBlock.EndTime)
                 {
-                    int changeDuration = ab.Duration - shift;
-                    ab.Duration = changeDuration;
+                    ab.Duration = ab.Duration - shift;
                 }
 
                 logger.Trace(string.Format("Timing changed: {0}", ab.ToLogString()));
@@ -715,10 +712,10 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         {
             Job subsequentJob = null;
             // If IndexOf yields -1, this returns the first job; for the last job it returns null.
-            var indexOf = this.sampleList.IndexOf(job) + 1;
-            if ((indexOf >= 0) && (indexOf < this.sampleList.Count))
+            var subsequentJobIndex = this.sampleList.IndexOf(job) + 1;
+            if ((subsequentJobIndex >= 0) && (subsequentJobIndex < this.sampleList.Count))
             {
-                subsequentJob = this.sampleList.GetJob(indexOf);
+                subsequentJob = this.sampleList.GetJob(subsequentJobIndex);
             }
 
             return subsequentJob;

@@ -171,11 +171,11 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                         if (job.Id != finishedActionBlock.AssociatedJob.Id)
                         {
                             var index = sampleList.IndexOf(job);
-                            var job1 = (index < finishedJobIndex) ? job : finishedActionBlock.AssociatedJob;
-                            var job2 = (index < finishedJobIndex) ? finishedActionBlock.AssociatedJob : job;
+                            var earlierJob = (index < finishedJobIndex) ? job : finishedActionBlock.AssociatedJob;
+                            var laterJob = (index < finishedJobIndex) ? finishedActionBlock.AssociatedJob : job;
                             // The job earlier in the list is always passed first, so the nesting
                             // test sees both jobs in list order.
-                            if (JobList.AreNested(job1, job2))
+                            if (JobList.AreNested(earlierJob, laterJob))
                             {
                                 priorExecutedSampleExists = true;
                                 break; // Only one prior executing sample should exist if repetition is 1 for a nested sample.
@@ -273,45 +273,45 @@ namespace Telbezo.Palplus.Scheduler.Implementation
         private void PreponePendingActionBlocks(ActionBlock finishedActionBlock, double newDuration, int shift)
         {
             // Selects every non-robot block of the job, whatever its state.
-            IEnumerable<ActionBlock> pendingActionBlocks = finishedActionBlock.AssociatedJob.ActionBlocks.Where(ab => !ab.Type.IsRobotActionBlock());
-            IEnumerable<ActionBlock> postponedActionBlocks = finishedActionBlock.AssociatedJob.ActionBlocks.Where(ab => ab.State == ActionBlockState.Pending);
+            IEnumerable<ActionBlock> nonRobotActionBlocks = finishedActionBlock.AssociatedJob.ActionBlocks.Where(ab => !ab.Type.IsRobotActionBlock());
+            IEnumerable<ActionBlock> pendingActionBlocks = finishedActionBlock.AssociatedJob.ActionBlocks.Where(ab => ab.State == ActionBlockState.Pending);
 
-            foreach (ActionBlock pendingActionBlock in pendingActionBlocks)
+            foreach (ActionBlock nonRobotActionBlock in nonRobotActionBlocks)
             {
-                if (pendingActionBlock.StartTime > finishedActionBlock.StartTime && pendingActionBlock.StartTime < finishedActionBlock.EndTime && pendingActionBlock.EndTime >= finishedActionBlock.EndTime)
+                if (nonRobotActionBlock.StartTime > finishedActionBlock.StartTime && nonRobotActionBlock.StartTime < finishedActionBlock.EndTime && nonRobotActionBlock.EndTime >= finishedActionBlock.EndTime)
                 {
-                    var timeLeft = finishedActionBlock.EndTime - pendingActionBlock.StartTime;
+                    var timeLeft = finishedActionBlock.EndTime - nonRobotActionBlock.StartTime;
                     var newTimeLeft = Convert.ToInt32(timeLeft * (newDuration / finishedActionBlock.Duration));
 
-                    pendingActionBlock.StartTime = finishedActionBlock.StartTime + Convert.ToInt32(Math.Round(newDuration)) - newTimeLeft;
-                    pendingActionBlock.Duration = pendingActionBlock.Duration - timeLeft + newTimeLeft;
+                    nonRobotActionBlock.StartTime = finishedActionBlock.StartTime + Convert.ToInt32(Math.Round(newDuration)) - newTimeLeft;
+                    nonRobotActionBlock.Duration = nonRobotActionBlock.Duration - timeLeft + newTimeLeft;
                 }
-                else if (pendingActionBlock.StartTime <= finishedActionBlock.StartTime
-                         && pendingActionBlock.EndTime > finishedActionBlock.StartTime && pendingActionBlock.EndTime <= finishedActionBlock.EndTime)
+                else if (nonRobotActionBlock.StartTime <= finishedActionBlock.StartTime
+                         && nonRobotActionBlock.EndTime > finishedActionBlock.StartTime && nonRobotActionBlock.EndTime <= finishedActionBlock.EndTime)
                 {
                     // This block ends inside the finished window; only the part inside the window
                     // is scaled, and its start stays.
-                    var timeLeft = pendingActionBlock.EndTime - finishedActionBlock.StartTime;
+                    var timeLeft = nonRobotActionBlock.EndTime - finishedActionBlock.StartTime;
                     var newTimeLeft = Convert.ToInt32(timeLeft * (newDuration / finishedActionBlock.Duration));
 
-                    pendingActionBlock.Duration = pendingActionBlock.Duration - timeLeft + newTimeLeft;
+                    nonRobotActionBlock.Duration = nonRobotActionBlock.Duration - timeLeft + newTimeLeft;
                 }
-                else if (pendingActionBlock.StartTime <= finishedActionBlock.StartTime && pendingActionBlock.EndTime >= finishedActionBlock.EndTime)
+                else if (nonRobotActionBlock.StartTime <= finishedActionBlock.StartTime && nonRobotActionBlock.EndTime >= finishedActionBlock.EndTime)
                 {
                     // This block encloses the whole finished window, so it shrinks by exactly the
                     // shift.
-                    pendingActionBlock.Duration = pendingActionBlock.Duration - shift;
+                    nonRobotActionBlock.Duration = nonRobotActionBlock.Duration - shift;
                 }
 
-                logger.Debug($"Timing changed: {pendingActionBlock.ToLogString()}"
+                logger.Debug($"Timing changed: {nonRobotActionBlock.ToLogString()}"
                     );
             }
 
-            foreach (ActionBlock postponedActionBlock in postponedActionBlocks)
+            foreach (ActionBlock pendingActionBlock in pendingActionBlocks)
             {
                 // Offsets are clamped at zero so a block never gets a start before its job start.
-                var newStartTime = Math.Max(0, postponedActionBlock.StartTime - shift);
-                postponedActionBlock.StartTime = newStartTime;
+                var newStartTime = Math.Max(0, pendingActionBlock.StartTime - shift);
+                pendingActionBlock.StartTime = newStartTime;
             }
         }
 
@@ -422,18 +422,18 @@ namespace Telbezo.Palplus.Scheduler.Implementation
 
             // Collisions are measured against the next job's InjectSample; a next job without one
             // is left alone.
-            ActionBlock sampleHandlingAB = subsequentJob.ActionBlocks.FirstOrDefault(ab => ab.Type == ActionBlockType.InjectSample);
-            if (sampleHandlingAB == null)
+            ActionBlock injectSampleAB = subsequentJob.ActionBlocks.FirstOrDefault(ab => ab.Type == ActionBlockType.InjectSample);
+            if (injectSampleAB == null)
                 return;
 
-            logger.Debug($"* Next InjectSample {sampleHandlingAB.ToLogString()}");
+            logger.Debug($"* Next InjectSample {injectSampleAB.ToLogString()}");
 
             // A collision is counted when the SetBusy end comes within 5 seconds of the next job's
             // InjectSample start. Example: 100 + 60 + 5 = 165 >= 120 + 37 = 157, so this counts as
             // a collision.
-            if (jitteringActionBlock.AssociatedJob.StartTime + jitteringActionBlock.EndTime + 5 >= sampleHandlingAB.AssociatedJob.StartTime + sampleHandlingAB.StartTime)
+            if (jitteringActionBlock.AssociatedJob.StartTime + jitteringActionBlock.EndTime + 5 >= injectSampleAB.AssociatedJob.StartTime + injectSampleAB.StartTime)
             {
-                logger.Debug(string.Format(CultureInfo.InvariantCulture, "* Collision: {0} runs into {1}", jitteringActionBlock.ToLogString(), sampleHandlingAB.ToLogString()));
+                logger.Debug(string.Format(CultureInfo.InvariantCulture, "* Collision: {0} runs into {1}", jitteringActionBlock.ToLogString(), injectSampleAB.ToLogString()));
 
                 StretchRunningActionBlocks(jitteringActionBlock);
                 PostponePendingJobs(elapsedTime);

@@ -328,7 +328,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
             lock (this.syncObject)
             {
                 // is it a client with a lock
-                var clientWithLock = this.clientsWithLock.FirstOrDefault(cdsDescription => cdsDescription.ClientId == clientId);
+                var clientWithLock = this.clientsWithLock.FirstOrDefault(p => p.ClientId == clientId);
                 // Only the first entry for the client is removed. False means it held no lock.
                 if (clientWithLock != null)
                 {
@@ -351,9 +351,7 @@ namespace Telbezo.Palplus.Scheduler.Implementation
 
             lock (this.syncObject)
             {
-                var retval = this.clientsWithLock.FirstOrDefault(cdsDescription => cdsDescription.ClientId == clientId);
-
-                return retval != null;
+                return this.clientsWithLock.FirstOrDefault(p => p.ClientId == clientId) != null;
             }
         }
 
