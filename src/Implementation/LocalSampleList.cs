@@ -82,16 +82,16 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                 throw new ArgumentNullException("sample");
             }
 
-            bool wereAnyBefore = false;
+            bool wasEmptyBefore = false;
             lock (this.syncObject)
             {
                 this.sampleList.Add(sample);
                 // True only when the list went from empty to one sample, so the event fires once
                 // per empty-to-non-empty transition. It is raised outside the lock.
-                wereAnyBefore = this.Count() == 1;
+                wasEmptyBefore = this.Count() == 1;
             }
 
-            if (wereAnyBefore)
+            if (wasEmptyBefore)
             {
                 this.FireSampleListNotEmpty();
             }
@@ -401,18 +401,18 @@ namespace Telbezo.Palplus.Scheduler.Implementation
 
                 foreach (var cdsClientId in this.cdsOrder)
                 {
-                    IList<ISample> orderLists = null;
-                    if (!this.samples.TryGetValue(cdsClientId, out orderLists))
+                    IList<ISample> samplesForClient = null;
+                    if (!this.samples.TryGetValue(cdsClientId, out samplesForClient))
                     {
                         continue;
                     }
 
-                    if (orderLists.Count == 0)
+                    if (samplesForClient.Count == 0)
                     {
                         continue;
                     }
 
-                    var nextSample = orderLists.ElementAt(0);
+                    var nextSample = samplesForClient.ElementAt(0);
                     if (!this.IsInCloneMode() || nextSample.IsTriggered())
                     {
                         return nextSample;
@@ -448,13 +448,13 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                     throw new ArgumentNullException("clientId");
                 }
 
-                IList<ISample> value;
-                if (!this.samples.TryGetValue(clientId, out value))
+                IList<ISample> samplesForClient;
+                if (!this.samples.TryGetValue(clientId, out samplesForClient))
                 {
                     return 0;
                 }
 
-                return value.Count;
+                return samplesForClient.Count;
             }
 
             internal bool ContainsSample(string clientId, string sampleId)
@@ -469,13 +469,13 @@ namespace Telbezo.Palplus.Scheduler.Implementation
                     throw new ArgumentNullException("sampleId");
                 }
 
-                IList<ISample> value;
-                if (!this.samples.TryGetValue(clientId, out value))
+                IList<ISample> samplesForClient;
+                if (!this.samples.TryGetValue(clientId, out samplesForClient))
                 {
                     return false;
                 }
 
-                return value.Any(s => s.SampleId == sampleId);
+                return samplesForClient.Any(s => s.SampleId == sampleId);
             }
 
             internal void RemoveSample(ISample sample)

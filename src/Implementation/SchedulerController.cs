@@ -506,13 +506,13 @@ namespace Telbezo.Palplus.Scheduler.Implementation
             
             var anyMode = this.Configuration.GetAccessMode() == SchedulerAccessMode.AnyMode;
             var serviceModeExclusive = this.Configuration.GetAccessMode() == SchedulerAccessMode.ServiceMode && this.lockAndRoleManager.NumberOfReservedLocks == 0;
-            var locationAllowsExecution = Locking.HasAnyLock();
+            var schedulerHoldsRobotLock = Locking.HasAnyLock();
             var schedulerClientIsFree = this.machineControlService.CanLockResource(MachineAccessHelper.SchedulerClientId, Base.RobotResources.Robot1);
             // The client needs authority (its own lock, AnyMode, or ServiceMode with no reserved
             // locks) and a free robot path (the scheduler's own client can lock Robot1, or Locking
             // already holds a lock). For example, AnyMode with Robot1 taken and no lock held in
             // Locking gives false.
-            return (this.lockAndRoleManager.HasLock(clientId) || anyMode || serviceModeExclusive) && (schedulerClientIsFree || locationAllowsExecution);
+            return (this.lockAndRoleManager.HasLock(clientId) || anyMode || serviceModeExclusive) && (schedulerClientIsFree || schedulerHoldsRobotLock);
         }
 
         private static bool IsValidClientId(string clientId)

@@ -158,9 +158,9 @@ namespace Telbezo.Palplus.Scheduler.Resources
                 // Incubators are not cached, so each call builds new Incubator objects.
                 foreach (var machineObject in MachineAccess.GetMachineObjects(MachineObjectReference.FromCapability("IIncubator"), ParameterFragment.Settings | ParameterFragment.Reports, false))
                 {
-                    // Only the two Pal exceptions below are caught. A failed cast of the object or
-                    // of PositionCount propagates.
-                    resources.Add(new Incubator(machineObject.Name, (int)((IParameterContainer)machineObject).GetValue("PositionCount")));
+                    // Only the two Pal exceptions below are caught. A failed cast of PositionCount
+                    // propagates.
+                    resources.Add(new Incubator(machineObject.Name, (int)machineObject.GetValue("PositionCount")));
                 }
             }
             catch (PalOperationFailedException)

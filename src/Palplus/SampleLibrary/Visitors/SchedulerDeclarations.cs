@@ -30,11 +30,11 @@ namespace Telbezo.Palplus.SampleLibrary.Visitors
         public void Set(string name, string text)
         {
             object value = text;
-            bool flag;
+            bool boolean;
             double number;
-            if (bool.TryParse(text, out flag))
+            if (bool.TryParse(text, out boolean))
             {
-                value = flag;
+                value = boolean;
             }
             else if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
             {
